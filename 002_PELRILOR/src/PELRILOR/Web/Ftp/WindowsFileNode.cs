@@ -111,18 +111,22 @@ namespace PELRILOR.Web.Ftp {
 					isDirectory = true;
 					size = 0;
 					restText = restText.Substring(5);
-
-					while (restText.StartsWith(" ")) {
-						restText = restText.Substring(1);
-					}
 				} else { // File
 					isDirectory = false;
 					size = long.Parse(restText.Split(char.Parse(" "))[0]);
-					// Only the size token is removed, so the name keeps its leading spaces.
 					restText = restText.Substring(restText.Split(char.Parse(" "))[0].Length);
 				}
 
+				while (restText.StartsWith(" ")) {
+					restText = restText.Substring(1);
+				}
+
 				string name = restText;
+
+				// As in UnixFileNode, a file's extension is its name from the first dot on.
+				if (!isDirectory && name.IndexOf(".") >= 0) {
+					ext = name.Substring(name.IndexOf("."));
+				}
 
 				// Two-digit years below 70 count as 20xx, others as 19xx, e.g. "01" becomes 2001
 				// and "95" becomes 1995.
@@ -194,6 +198,31 @@ namespace PELRILOR.Web.Ftp {
 				} catch {
 				}
 			}
+		}
+
+		/// <summary>
+		/// Deletes a file, or a directory after the files and directories under it.
+		/// </summary>
+		/// <param name="list">The DirectoryList this node came from</param>
+		/// <param name="clientOutput">
+		/// The TextWriter that can be used to log all input into a printable format
+		/// </param>
+		/// <param name="serverOutput">
+		/// The TextWriter that can be used to log all the output into a printable format
+		/// </param>
+		public override void Delete(DirectoryList list, TextWriter clientOutput, TextWriter serverOutput) {
+			if (IsDirectory) {
+				foreach (FileNode node in GetFiles(list, clientOutput, serverOutput)) {
+					node.Delete(list, clientOutput, serverOutput);
+				}
+				foreach (FileNode node in GetDirectories(list, clientOutput, serverOutput)) {
+					node.Delete(list, clientOutput, serverOutput);
+				}
+				clientOutput.WriteLine(list.Connection.SendCommand(FtpCommand.Rmd, FullName));
+			} else {
+				clientOutput.WriteLine(list.Connection.SendCommand(FtpCommand.Dele, FullName));
+			}
+			serverOutput.WriteLine(list.Connection.ReceiveReply());
 		}
 
 		/// <summary>
