@@ -1,7 +1,7 @@
 #!/bin/bash
 # Test servers on 127.0.0.1: vsftpd (FTP, port 2121), aiosmtpd (SMTP, port 25) and dovecot
 # (POP3, port 11110) reading the Maildir that aiosmtpd writes. Run as root.
-#   bash tests/servers.sh          installs and starts them, runs dotnet test, stops them
+#   bash tests/servers.sh          installs and starts them, builds the solution, runs its tests, stops them
 #   bash tests/servers.sh start    installs and starts them and prints the tests' settings
 #   bash tests/servers.sh stop     stops what start started
 set -u
@@ -119,7 +119,7 @@ case "${1:-test}" in
 	stop) stop ;;
 	test)
 		start || { stop; exit 1; }
-		dotnet test "$here/.."
+		dotnet build "$here/.." && dotnet test "$here/.." --no-build
 		rc=$?
 		stop
 		exit $rc ;;

@@ -66,6 +66,8 @@ namespace jalraNix
             btn_AddDB.Click += Btn_AddDB_Click;
             btn_DBs_GetHash.Click += Btn_DBs_GetHash_Click;
             btn_DBs_Encode_Pwd.Click += Btn_DBs_Encode_Pwd_Click;
+            btn_DBs_Decode_Pwd.Click += Btn_DBs_Decode_Pwd_Click;
+            btn_GetProducts.Click += Btn_GetProducts_Click;
             edt_DeviceId.Text = QuasalorLicUtils.DeviceId(false);
 
             dbs.Add(new QuasalorDBConnectionInfo());
@@ -168,6 +170,11 @@ namespace jalraNix
         private void Btn_CheckDevice_Click(object sender, RoutedEventArgs e)
         {
             checkDevice(false);
+        }
+
+        private void Btn_GetProducts_Click(object sender, RoutedEventArgs e)
+        {
+            getProductsList(false);
         }
 
         private void Lbl_DeviceId_MouseDoubleClick(object sender, MouseButtonEventArgs e)

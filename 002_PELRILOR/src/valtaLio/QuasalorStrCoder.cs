@@ -1,0 +1,43 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace valtaLio
+{
+    /// <summary>
+    /// Encrypts text with a key string, for appdata.dat and the DB passwords. The text is
+    /// encrypted with AES under the SHA-256 hash of the key and given back as Base64 of a random
+    /// IV followed by the cipher text.
+    /// </summary>
+    public static class QuasalorStrCoder
+    {
+        public static string strEncryptPublic(string _text, string _key)
+        {
+            using (Aes aes = Aes.Create())
+            {
+                aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(_key));
+                byte[] cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(_text), aes.IV);
+                byte[] result = new byte[aes.IV.Length + cipher.Length];
+                aes.IV.CopyTo(result, 0);
+                cipher.CopyTo(result, aes.IV.Length);
+                return Convert.ToBase64String(result);
+            }
+        }
+
+        /// <summary>
+        /// Gives back the text that strEncryptPublic encrypted with the same key. A wrong key or
+        /// text that was not encrypted this way throws a CryptographicException or a
+        /// FormatException.
+        /// </summary>
+        public static string strDecryptPublic(string _text, string _key)
+        {
+            byte[] data = Convert.FromBase64String(_text);
+            using (Aes aes = Aes.Create())
+            {
+                aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(_key));
+                int ivLength = aes.BlockSize / 8;
+                return Encoding.UTF8.GetString(aes.DecryptCbc(data.AsSpan(ivLength), data.AsSpan(0, ivLength)));
+            }
+        }
+    }
+}
