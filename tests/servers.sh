@@ -43,6 +43,7 @@ background=NO
 anonymous_enable=NO
 local_enable=YES
 write_enable=YES
+ascii_upload_enable=YES
 local_umask=022
 chroot_local_user=YES
 allow_writeable_chroot=YES
@@ -119,7 +120,7 @@ case "${1:-test}" in
 	stop) stop ;;
 	test)
 		start || { stop; exit 1; }
-		dotnet build "$here/.." && dotnet test "$here/.." --no-build
+		dotnet build "$here/.." && dotnet test "$here/.." --no-build --blame-hang-timeout 5m
 		rc=$?
 		stop
 		exit $rc ;;

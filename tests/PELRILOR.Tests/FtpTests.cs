@@ -10,7 +10,7 @@ public class FtpTests
     public void PassiveGetListWithCallbackReturnsTheFolderEntries()
     {
         string dir = Servers.NewFtpDir();
-        File.WriteAllText(Servers.FtpPath(dir + "/a.txt"), "abc");
+        Servers.PutFtpFile(dir + "/a.txt", Encoding.ASCII.GetBytes("abc"));
         Directory.CreateDirectory(Servers.FtpPath(dir + "/sub"));
         FtpConnection conn = Servers.Ftp();
         PassiveDirectoryList list = new PassiveDirectoryList(conn);
@@ -28,5 +28,106 @@ public class FtpTests
         FileNode[] nodes = new UnixFileNode().FromFtpList(Encoding.ASCII.GetString(data), "/" + dir);
         Assert.Equal(new[] { "a.txt", "sub" }, nodes.Select(n => n.Name).OrderBy(n => n));
         Assert.True(nodes.Single(n => n.Name == "sub").IsDirectory);
+    }
+
+    static string LocalFile(byte[] data)
+    {
+        string path = Path.GetTempFileName();
+        File.WriteAllBytes(path, data);
+        return path;
+    }
+
+    [Fact]
+    public void RefusedLoginRaisesAnError()
+    {
+        ApplicationException e = Assert.Throws<ApplicationException>(() => FtpConnection.Create(Servers.FtpHost, Servers.FtpPort, TextWriter.Null, TextWriter.Null, Servers.FtpUser, "wrong"));
+        Assert.StartsWith("530", e.Message);
+    }
+
+    [Fact]
+    public void PassiveAsyncDownloadGivesIdenticalBytes()
+    {
+        string dir = Servers.NewFtpDir();
+        byte[] data = Servers.RandomBytes(3_000_000);
+        Servers.PutFtpFile(dir + "/big.bin", data);
+        string local = Path.GetTempFileName();
+        FtpConnection conn = Servers.Ftp();
+        PassiveFileDownload download = new PassiveFileDownload(conn, local, "/" + dir + "/big.bin", FileTransfer.TransferMode.Overwrite);
+
+        long count = download.EndDownload(download.BeginDownload(TextWriter.Null, TextWriter.Null, null), TextWriter.Null);
+        conn.Close();
+
+        Assert.Equal(data.Length, count);
+        Assert.Equal(data, File.ReadAllBytes(local));
+    }
+
+    [Fact]
+    public void AppendUploadAddsTheLocalFileToTheRemoteOne()
+    {
+        string dir = Servers.NewFtpDir();
+        Servers.PutFtpFile(dir + "/log.txt", Encoding.ASCII.GetBytes("old\n"));
+        FtpConnection conn = Servers.Ftp();
+
+        new PassiveFileUpload(conn, LocalFile(Encoding.ASCII.GetBytes("new\n")), "/" + dir + "/log.txt", FileTransfer.TransferMode.Append).Upload(TextWriter.Null, TextWriter.Null);
+        conn.Close();
+
+        Assert.Equal("old\nnew\n", File.ReadAllText(Servers.FtpPath(dir + "/log.txt")));
+    }
+
+    [Fact]
+    public void ResumeUploadCompletesThePartTheServerHolds()
+    {
+        string dir = Servers.NewFtpDir();
+        byte[] data = Servers.RandomBytes(100_000);
+        Servers.PutFtpFile(dir + "/part.bin", data[..30_000]);
+        FtpConnection conn = Servers.Ftp();
+
+        long sent = new PassiveFileUpload(conn, LocalFile(data), "/" + dir + "/part.bin", FileTransfer.TransferMode.Resume).Upload(TextWriter.Null, TextWriter.Null);
+        conn.Close();
+
+        Assert.Equal(70_000, sent);
+        Assert.Equal(data, File.ReadAllBytes(Servers.FtpPath(dir + "/part.bin")));
+    }
+
+    [Fact]
+    public void ActiveAsyncUploadStoresBinaryBytes()
+    {
+        string dir = Servers.NewFtpDir();
+        byte[] data = Servers.RandomBytes(100_000);
+        for (int i = 0; i < data.Length; i += 1000) { data[i] = 13; data[i + 1] = 10; }
+        FtpConnection conn = Servers.Ftp();
+        ActiveFileUpload upload = new ActiveFileUpload(conn, LocalFile(data), "/" + dir + "/up.bin", FileTransfer.TransferMode.Overwrite);
+
+        upload.EndUpload(upload.BeginUpload(TextWriter.Null, TextWriter.Null, null), TextWriter.Null);
+        conn.Close();
+
+        Assert.Equal(data, File.ReadAllBytes(Servers.FtpPath(dir + "/up.bin")));
+    }
+
+    [Fact]
+    public void WindowsFileNodeParsesTheNameAndDeletesThatFile()
+    {
+        string dir = Servers.NewFtpDir();
+        Servers.PutFtpFile(dir + "/SETUP.EXE", new byte[10]);
+        FileNode node = new WindowsFileNode().Parse("02-09-95  02:51PM               39316 SETUP.EXE", "/" + dir);
+        Assert.Equal("SETUP.EXE", node.Name);
+        Assert.Equal(".EXE", node.Extension);
+        Assert.Equal(39316, node.Length);
+        Assert.Equal(new DateTime(1995, 2, 9, 14, 51, 0), node.LastWriteTime);
+        FtpConnection conn = Servers.Ftp();
+
+        node.Delete(new PassiveDirectoryList(conn), TextWriter.Null, TextWriter.Null);
+        conn.Close();
+
+        Assert.False(File.Exists(Servers.FtpPath(dir + "/SETUP.EXE")));
+    }
+
+    [Fact]
+    public void UnixFileNodeToStringShowsTheWholeSizeAndLinks()
+    {
+        FileNode node = new UnixFileNode().Parse("-rw-r--r-- 1234 owner group 123456789 Jan 05  2020 big.tar.gz", "/d");
+
+        Assert.Equal(".tar.gz", node.Extension);
+        Assert.Equal("-rw-r--r-- 1234 owner    group    123456789 Jan 05  2020 big.tar.gz", node.ToString());
     }
 }

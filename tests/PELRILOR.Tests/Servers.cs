@@ -36,6 +36,14 @@ static class Servers
         return name;
     }
 
+    /// <summary>Stores a file on the FTP server at "/" + name, writable by the FTP user.</summary>
+    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public static void PutFtpFile(string name, byte[] data)
+    {
+        File.WriteAllBytes(FtpPath(name), data);
+        File.SetUnixFileMode(FtpPath(name), (UnixFileMode)0b110_110_110);
+    }
+
     public static byte[] RandomBytes(int length)
     {
         byte[] data = new byte[length];

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net.Sockets;
 
@@ -45,20 +46,34 @@ namespace PELRILOR.Web.Ftp
     /// <returns>The number of bytes transferred.</returns>
 	public override long Upload(TextWriter clientOutput, TextWriter serverOutput)
 		{
-		if (Type == DataTransfer.TransferType.Ascii)
-			{
-			clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Type, "A"));
-			// The TYPE reply is read but not checked. Reading it keeps it from staying queued
-			// ahead of the replies the base upload reads.
-			Connection.ReceiveReply();
-			}
-		else
-			{
-			clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Type, "I"));
-			Connection.ReceiveReply();
-			}
-
+		SendType(clientOutput);
 		return base.Upload(clientOutput, serverOutput);
+		}
+
+    /// <summary>
+    /// Uploads the file to the remote FTP server on a thread of its own.
+    /// </summary>
+    /// <param name="clientOutput">The TextWriter to use to display messages
+    /// sent to the FTP server.</param>
+    /// <param name="serverOutput">The TextWriter to use to display messages
+    /// received from the FTP server.</param>
+    /// <param name="callback">The method to call back when upload is complete.</param>
+    /// <returns>An IDataTransferAsyncResult that can be used to monitor the upload.</returns>
+	public override IDataTransferAsyncResult BeginUpload(TextWriter clientOutput, TextWriter serverOutput, AsyncCallback callback)
+		{
+		SendType(clientOutput);
+		return base.BeginUpload(clientOutput, serverOutput, callback);
+		}
+
+	/// <summary>
+	/// Sets the transfer type, "A" for ASCII and "I" for binary, before either form of upload.
+	/// </summary>
+	private void SendType(TextWriter clientOutput)
+		{
+		clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Type, Type == DataTransfer.TransferType.Ascii ? "A" : "I"));
+		// The TYPE reply is read but not checked. Reading it keeps it from staying queued
+		// ahead of the replies the base upload reads.
+		Connection.ReceiveReply();
 		}
 
     #endregion Public Methods

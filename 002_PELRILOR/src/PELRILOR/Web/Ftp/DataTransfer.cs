@@ -885,9 +885,12 @@ namespace PELRILOR.Web.Ftp
 
 				return base.BeginTransfer(false, dataConnection, serverOutput, callback);
 				}
-			finally
+			catch
 				{
+				// Only a download that could not start closes the socket here; otherwise the
+				// transfer thread reads from it and closes it when the transfer ends.
 				CloseSocket(dataConnection);
+				throw;
 				}
 			}
 
@@ -975,6 +978,12 @@ namespace PELRILOR.Web.Ftp
 		/// </summary>
 		private FileStream file = null;
 
+		/// <summary>
+		/// Where a resumed upload starts in the local file: the size the server already holds.
+		/// Zero for every other transfer.
+		/// </summary>
+		protected long ResumeOffset { get; set; }
+
 		#region FileTransfer: Private Methods
 
 		/// <summary>
@@ -1009,12 +1018,10 @@ namespace PELRILOR.Web.Ftp
 					{
 					case TransferMode.Append:
 					case TransferMode.Resume:
-						file = new FileStream(this.LocalFilename, FileMode.Open, FileAccess.Read, FileShare.Read);
-						file.Position = file.Length; //seek to end...
-						return;
-
 					case TransferMode.Overwrite:
 						file = new FileStream(this.LocalFilename, FileMode.Open, FileAccess.Read, FileShare.Read);
+						// Append and Overwrite send the whole file, Resume the part after ResumeOffset.
+						file.Position = ResumeOffset;
 						return;
 					}
 				}
@@ -1289,18 +1296,11 @@ namespace PELRILOR.Web.Ftp
 					break;
 
 				case FileTransfer.TransferMode.Resume:
-					// The REST offset is the current local length. FileInfo.Length throws if the
-					// local file is missing.
-					long startPos = new FileInfo(LocalFilename).Length;
-					clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Rest, startPos.ToString()));
-					reply = Connection.ReceiveReply();
-					serverOutput.WriteLine(reply);
-					if (!Connection.IsSuccess(FtpCommand.Rest, reply))
-						throw new ApplicationException(reply.ToString());
-					break;
+					Restart(clientOutput, serverOutput);
+					goto case FileTransfer.TransferMode.Overwrite;
 
 				case FileTransfer.TransferMode.Append:
-					clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Appe, null));
+					clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Appe, RemoteFilename));
 					reply = Connection.ReceiveReply();
 					serverOutput.WriteLine(reply);
 					if (!Connection.IsSuccess(FtpCommand.Appe, reply))
@@ -1372,16 +1372,11 @@ namespace PELRILOR.Web.Ftp
 						break;
 
 					case FileTransfer.TransferMode.Resume:
-						long startPos = new FileInfo(LocalFilename).Length;
-						clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Rest, startPos.ToString()));
-						reply = Connection.ReceiveReply();
-						serverOutput.WriteLine(reply);
-						if (!Connection.IsSuccess(FtpCommand.Rest, reply))
-							throw new ApplicationException(reply.ToString());
-						break;
+						Restart(clientOutput, serverOutput);
+						goto case FileTransfer.TransferMode.Overwrite;
 
 					case FileTransfer.TransferMode.Append:
-						clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Appe, null));
+						clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Appe, RemoteFilename));
 						reply = Connection.ReceiveReply();
 						serverOutput.WriteLine(reply);
 						if (!Connection.IsSuccess(FtpCommand.Appe, reply))
@@ -1403,5 +1398,26 @@ namespace PELRILOR.Web.Ftp
 				}
 			}
 		#endregion Public Methods
+
+		/// <summary>
+		/// Asks the server for the size of the remote file (SIZE) and sends it as the REST
+		/// offset, so that the STOR that follows completes the remote file with the rest of the
+		/// local file.
+		/// </summary>
+		private void Restart(TextWriter clientOutput, TextWriter serverOutput)
+			{
+			clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Size, RemoteFilename));
+			ArpaReply reply = Connection.ReceiveReply();
+			serverOutput.WriteLine(reply);
+			if (reply.ReplyCode != 213)
+				throw new ApplicationException(reply.ToString());
+			ResumeOffset = long.Parse(reply.ReplyMessage.Trim());
+
+			clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Rest, ResumeOffset.ToString()));
+			reply = Connection.ReceiveReply();
+			serverOutput.WriteLine(reply);
+			if (!Connection.IsSuccess(FtpCommand.Rest, reply))
+				throw new ApplicationException(reply.ToString());
+			}
 		}
 	}

@@ -329,16 +329,13 @@ namespace PELRILOR.Web.Ftp
 			}
 
 		/// <summary>
-		/// Left pads the string.
+		/// Left pads the string. A longer value, a number in every caller, is kept whole.
 		/// </summary>
 		/// <param name="value">The value to be padded.</param>
 		/// <param name="length">The length to pad up to.</param>
 		/// <returns></returns>
 		protected string LeftPad(string value, int length)
 			{
-			if (value.Length > length)
-				value = value.Substring(0, 8);
-
 			// Adds spaces on the left up to length. For example "1,024" padded to 14 gets 9
 			// leading spaces.
 			while (value.Length < length)
@@ -356,7 +353,7 @@ namespace PELRILOR.Web.Ftp
 		protected string RightPad(string value, int length)
 			{
 			if (value.Length > length)
-				value = value.Substring(0, 8);
+				value = value.Substring(0, length);
 
 			// Adds spaces on the right up to length. For example "abc" padded to 6 becomes "abc
 			// ".

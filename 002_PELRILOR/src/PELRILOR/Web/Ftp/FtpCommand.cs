@@ -25,5 +25,6 @@ namespace PELRILOR.Web.Ftp
 		Rmd,
 		Syst,
 		Noop,
+		Size,
 		}
 	}
