@@ -1,3 +1,4 @@
+using System.Runtime.Serialization;
 using valtaLio;
 using valtaLio.DB;
 using Xunit;
@@ -32,5 +33,51 @@ public class ValtaLioTests
         List<QuasalorDBConnectionInfo> other = null;
         try { other = QuasalorPublicUtils.DecryptDBs(hash, "customer-2", ""); } catch (Exception) { }
         Assert.True(other == null || !other.Select(Fields).SequenceEqual(dbs.Select(Fields)));
+    }
+
+    /// <summary>Through the ISerializable members, which hand on their inner dictionary.</summary>
+    static T RoundTrip<T>(T value, Type inner)
+    {
+        DataContractSerializer serializer = new DataContractSerializer(typeof(T), new[] { inner });
+        using MemoryStream stream = new MemoryStream();
+        serializer.WriteObject(stream, value);
+        stream.Position = 0;
+        return (T)serializer.ReadObject(stream);
+    }
+
+    [Fact]
+    public void DictionaryAddsUpdatesRemovesAndRoundTrips()
+    {
+        QuasalorDictionary<string, int> d = new QuasalorDictionary<string, int>();
+        Assert.True(d.Add("a", 1));
+        Assert.False(d.Add("a", 2));
+        d.Add("b", 2);
+        d.Add("c", 2);
+        d.Add("e", 5);
+        Assert.Equal(2, d.GetValue("a"));
+        Assert.Equal(-1, d.GetValue("x", -1));
+        Assert.Equal("e", d.GetKey(5));
+        Assert.Equal("none", d.GetKey(9, "none"));
+
+        Assert.Equal(3, d.RemoveByValue(2));
+        Assert.Equal(new[] { "e" }, d.Keys);
+
+        QuasalorDictionary<string, int> read = RoundTrip(d, typeof(Dictionary<string, int>));
+        Assert.Equal(d.GetDictionary(false), read.GetDictionary(false));
+
+        read.UpdateOnAllIfExists = false;
+        Assert.Throws<Exception>(() => read.Add("e", 6));
+    }
+
+    [Fact]
+    public void ProcedureParamsReplaceAValueAndRoundTrip()
+    {
+        QuasalorDBProcedureParams p = new QuasalorDBProcedureParams();
+        p.SetParamValue("@id", 1);
+        p.SetParamValue("@name", "x");
+        p.SetParamValue("@id", 2);
+
+        Assert.Equal(new Dictionary<string, object> { ["@id"] = 2, ["@name"] = "x" }, p.ParamValues);
+        Assert.Equal(p.ParamValues, RoundTrip(p, typeof(Dictionary<string, object>)).ParamValues);
     }
 }

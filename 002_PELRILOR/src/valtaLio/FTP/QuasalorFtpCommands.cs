@@ -201,7 +201,7 @@ namespace valtaLio.FTP
             if (localFile.Length == 0) { localFile = ftpFile; }
 
             localFileFull = localFile;
-            if (localDir.Length > 0) { localFileFull = localDir + @"\" + localFileFull; }
+            if (localDir.Length > 0) { localFileFull = Path.Join(localDir, localFileFull); }
             else { localDir = Path.GetDirectoryName(localFileFull); }
 
 
@@ -253,6 +253,10 @@ namespace valtaLio.FTP
                 }
                 if (debug) { NotifyQuasalorFtpCommandsLogLine("Downloaded ... "); }
 
+                // The local file is closed, and so complete, before it is checked and copied.
+                localStream.Close();
+                localStream = null;
+
                 // The flag is cleared right after the last byte is written. A later failure, such
                 // as the existence check or an error during the follow-up steps, keeps the
                 // complete local file instead of deleting it.
@@ -277,8 +281,9 @@ namespace valtaLio.FTP
                     string m;
                     // The copy step reuses the file that was just downloaded, uploading it again
                     // into ftpDirCopyDownloadedTo under the remote file's own name. Its result is
-                    // only logged and never changes resultValue.
-                    FtpUploadFile(out r, out m, debug, hostName, usr, pwd, ftpDirCopyDownloadedTo, Path.GetFileName(ftpFile), localDir, localFile, "", "", false);
+                    // only logged and never changes resultValue. The file is handed on by its full
+                    // path, which FtpUploadFile splits into folder and name.
+                    FtpUploadFile(out r, out m, debug, hostName, usr, pwd, ftpDirCopyDownloadedTo, Path.GetFileName(ftpFile), "", localFileFull, "", "", false);
 
                     if (debug) { NotifyQuasalorFtpCommandsLogLine(string.Format("QuasalorFtpCommands.UploadFile returned: r [{0}] m [{1}]", r.ToString(), m)); }
                 }
@@ -407,7 +412,7 @@ namespace valtaLio.FTP
 
             // Without localDir, localFile is taken as a full path and split into folder and name.
             // The name is needed later for the local copy target.
-            if (localDir.Length > 0) { localFileFull = localDir + @"\" + localFileFull; }
+            if (localDir.Length > 0) { localFileFull = Path.Join(localDir, localFileFull); }
             else { localDir = Path.GetDirectoryName(localFileFull); localFile = Path.GetFileName(localFileFull); }
 
             // An empty temporary name means the file is uploaded straight under its final name, so
@@ -508,7 +513,7 @@ namespace valtaLio.FTP
                     if (copyUploadedToLocalDir.Trim().Length > 0)
                     {
                         if (debug) { NotifyQuasalorFtpCommandsLogLine(string.Format("Will copy uploaded to: [{0}] -> [{1}\\{2}]..", localFileFull, copyUploadedToLocalDir, localFile)); }
-                        File.Copy(localFileFull, copyUploadedToLocalDir + @"\" + localFile, true);
+                        File.Copy(localFileFull, Path.Join(copyUploadedToLocalDir, localFile), true);
                     }
 
                     if (deleteLocalUploaded)
