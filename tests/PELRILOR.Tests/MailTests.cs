@@ -1,5 +1,6 @@
 using PELRILOR.Web.Mail;
 using PELRILOR.Web.Mail.Mime;
+using PELRILOR.Web.Pop3;
 using Xunit;
 
 namespace PELRILOR.Tests;
@@ -12,36 +13,148 @@ public class MailTests
 {
     static string Marker() => Guid.NewGuid().ToString("N");
 
-    [Fact]
-    public void SentTextMessageArrivesWithItsToAndSubject()
+    static T Message<T>(T msg, string subject) where T : ArpaTextMessage
     {
-        string marker = Marker();
-        ArpaTextMessage msg = new ArpaTextMessage();
         msg.From = new ArpaMailAddress("Me", "me@x.test");
         msg.To.Add(new ArpaMailAddress("Bob", "bob@x.test"));
-        msg.Subject = "text " + marker;
+        msg.Subject = subject;
+        return msg;
+    }
+
+    static Pop3 Mailbox() => Pop3.Connect(Servers.Pop3Host, Servers.Pop3Port, Servers.MailUser, Servers.MailPass);
+
+    /// <summary>The id and text of the message in the mailbox that holds the marker.</summary>
+    static (string id, string text) Fetch(Pop3 pop3, string marker)
+    {
+        Servers.StoredMail(marker);
+        foreach (Message m in pop3.List(""))
+        {
+            string text = pop3.Retrieve(m.Id);
+            if (text.Contains(marker))
+                return (m.Id, text);
+        }
+        throw new Xunit.Sdk.XunitException("no message holding " + marker + " in the mailbox");
+    }
+
+    static string Header(string text, string name) =>
+        text.Split("\r\n").TakeWhile(l => l != "").First(l => l.StartsWith(name + ": ")).Substring(name.Length + 2);
+
+    [Fact]
+    public void TextMessageReachesEveryReceiverAndShowsAllButBcc()
+    {
+        string marker = Marker();
+        ArpaTextMessage msg = Message(new ArpaTextMessage(), "text " + marker);
+        msg.To.Add(new ArpaMailAddress("Alice", "alice@x.test"));
+        msg.Cc.Add(new ArpaMailAddress("Carol", "carol@x.test"));
+        msg.Bcc.Add(new ArpaMailAddress("Dan", "dan@x.test"));
         msg.Message = "hello";
 
         Smtp.Send(Servers.SmtpHost, msg);
 
-        string stored = Servers.StoredMail(marker);
-        Assert.Contains("To: \"Bob\" <bob@x.test>", stored);
-        Assert.Contains("Subject: text " + marker, stored);
+        string stored = Servers.StoredMail(marker).Replace("\r\n", "\n").Replace("\n", "\r\n");
+        System.Net.Mail.MailAddressCollection to = new System.Net.Mail.MailAddressCollection();
+        to.Add(Header(stored, "To"));
+        Assert.Equal(new[] { "alice@x.test", "bob@x.test" }, to.Select(a => a.Address).OrderBy(a => a));
+        Assert.Equal("\"Carol\" <carol@x.test>", Header(stored, "Cc"));
+        Assert.Equal("text " + marker, Header(stored, "Subject"));
+        Assert.DoesNotContain("dan@", stored.Substring(0, stored.IndexOf("\r\n\r\n")).Replace("X-RcptTo: " + Header(stored, "X-RcptTo"), ""));
+        Assert.Contains("dan@x.test", Header(stored, "X-RcptTo"));
     }
 
     [Fact]
-    public void MimeMessageWithHighPriorityCarriesXPriority2()
+    public void SendWithAUserAuthenticatesAndAWrongPasswordIsRefused()
     {
         string marker = Marker();
-        MimeMessage msg = new MimeMessage();
-        msg.From = new ArpaMailAddress("Me", "me@x.test");
-        msg.To.Add(new ArpaMailAddress("bob@x.test"));
-        msg.Subject = "mime " + marker;
+
+        Smtp.Send(Servers.SmtpHost, Message(new ArpaTextMessage(), "auth " + marker), Servers.MailUser, Servers.MailPass);
+        Assert.Contains("auth " + marker, Servers.StoredMail(marker));
+
+        ApplicationException e = Assert.Throws<ApplicationException>(() => Smtp.Send(Servers.SmtpHost, Message(new ArpaTextMessage(), "refused"), Servers.MailUser, "wrong"));
+        Assert.Contains("235", e.Message);
+    }
+
+    [Fact]
+    public void MimeMessageComesBackWithItsPartsAlternativeAndAttachment()
+    {
+        string marker = Marker();
+        byte[] bytes = Servers.RandomBytes(5000);
+        string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "data.bin");
+        File.WriteAllBytes(file, bytes);
+        MimeMessage msg = Message(new MimeMessage(), "mime " + marker);
         msg.Priority = MailPriority.High;
-        msg.MimeParts.Add(new MimePartContent("text/plain", "", msg.Boundary, "body"));
+        msg.MimeParts.Add(new MimePartContent("text/plain", "", msg.Boundary, "plain text"));
+        MultipartAlternative alternative = new MultipartAlternative(MimeMessage.GenerateBoundary(), msg.Boundary);
+        alternative.AddContentType(MultipartAlternative.TextHtml, "<p>html</p>", null);
+        alternative.AddContentType(MultipartAlternative.TextPlain, "alternative text", null);
+        msg.MimeParts.Add(alternative);
+        msg.MimeParts.Add(new FileAttachment(file, msg.Boundary));
 
         Smtp.Send(Servers.SmtpHost, msg);
+        Pop3 pop3 = Mailbox();
+        string text = Fetch(pop3, marker).text;
+        pop3.Quit();
 
-        Assert.Contains("X-Priority: 2", Servers.StoredMail(marker));
+        Assert.Equal("2", Header(text, "X-Priority"));
+        MimePartContent[] parts = MimePartContent.Parse(MimePartContent.Parse(text));
+        Assert.Equal(new[] { "text/plain", "multipart/alternative", "application/octet-stream" }, parts.Select(p => p.ContentType.Split(';')[0]));
+        Assert.StartsWith("plain text", parts[0].Content);
+        MimePartContent[] inner = MimePartContent.Parse(parts[1]);
+        Assert.Equal(new[] { "text/plain", "text/html" }, inner.Select(p => p.ContentType));
+        Assert.Equal(new[] { "alternative text", "<p>html</p>" }, inner.Select(p => p.Content.Trim()));
+        Assert.Equal(bytes, Convert.FromBase64String(parts[2].Content));
+    }
+
+    [Fact]
+    public void LinesThatBeginWithADotComeBackAsSent()
+    {
+        string marker = Marker();
+        ArpaTextMessage msg = Message(new ArpaTextMessage(), "dots " + marker);
+        msg.Message = "first\r\n.hidden\r\nlast";
+
+        Smtp.Send(Servers.SmtpHost, msg);
+        Pop3 pop3 = Mailbox();
+        (string id, string text) = Fetch(pop3, marker);
+        string top = pop3.Top(id, 5);
+        pop3.Quit();
+
+        Assert.Contains("\r\n\r\nfirst\r\n.hidden\r\nlast\r\n", text);
+        Assert.Contains("\r\n.hidden\r\n", top);
+    }
+
+    [Fact]
+    public void ListGivesTheSizesAndDeleteThenQuitRemovesAMessage()
+    {
+        string marker = Marker();
+        Smtp.Send(Servers.SmtpHost, Message(new ArpaTextMessage(), "list " + marker));
+        Pop3 pop3 = Mailbox();
+        string id = Fetch(pop3, marker).id;
+
+        Message[] all = pop3.List("");
+        Message[] one = pop3.List(id);
+        Assert.Equal(all.Single(m => m.Id == id).Length, Assert.Single(one).Length);
+        Assert.True(one[0].Length > 0);
+        pop3.Delete(id);
+        pop3.Quit();
+
+        pop3 = Mailbox();
+        Assert.DoesNotContain(pop3.List(""), m => pop3.Retrieve(m.Id).Contains(marker));
+        pop3.Quit();
+    }
+
+    [Fact]
+    public void WrongPop3PasswordRaisesAnError()
+    {
+        Assert.Throws<ApplicationException>(() => Pop3.Connect(Servers.Pop3Host, Servers.Pop3Port, Servers.MailUser, "wrong"));
+    }
+
+    [Fact]
+    public void QuotedPrintableRoundTripsATabAnEqualsSignAndANonAsciiCharacter()
+    {
+        string line = "a\tb=c \u00e9";
+
+        string encoded = FileAttachment.ToQuotedPrintable(line);
+
+        Assert.Equal("a=09b=3Dc=20=E9", encoded.TrimEnd());
+        Assert.Equal(line + "\r\n", FileAttachment.FromQuotedPrintable(encoded));
     }
 }

@@ -166,10 +166,10 @@ namespace PELRILOR.Web.Mail
 			{
 				sb = sb.Append("\"" + a.Name + "\"");
 				sb = sb.Append(" ");
-				sb = sb.Append("<" + a.Address + ">;");
+				sb = sb.Append("<" + a.Address + ">,");
 			}
 
-			// remove last ';'
+			// remove last ',
 			if(sb.Length > 0)
 			{
 				sb = sb.Remove(sb.Length - 1, 1);

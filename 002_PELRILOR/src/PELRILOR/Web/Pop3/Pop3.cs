@@ -232,10 +232,10 @@ namespace PELRILOR.Web.Pop3
 
 			while(reply != ".")
 			{
-				// make sure its transparent
-				if(reply == "..")
+				// make sure its transparent: a line that begins with "." was sent with one more
+				if(reply.StartsWith("."))
 				{
-					reply = ".";
+					reply = reply.Substring(1);
 				}
 
 				message.Append(reply + ArpaClientStream.CRLF);
@@ -270,10 +270,10 @@ namespace PELRILOR.Web.Pop3
 
 			while(reply != ".")
 			{
-				// make sure its transparent
-				if(reply == "..")
+				// make sure its transparent: a line that begins with "." was sent with one more
+				if(reply.StartsWith("."))
 				{
-					reply = ".";
+					reply = reply.Substring(1);
 				}
 
 				msg.Append(reply + ArpaClientStream.CRLF);
@@ -373,13 +373,20 @@ namespace PELRILOR.Web.Pop3
 
 			ArrayList msgarray = new ArrayList();
 
-			reply = connection.ReadLine();
+			// with an id the server answers with that message on the "+OK" line alone, and no "." follows
+			bool single = msgid.Length > 0;
+			reply = single ? reply.Substring(4) : connection.ReadLine();
 			
 			while(reply != ".")
 			{
 				int space = reply.IndexOf(" ");
 				int length = Int32.Parse(reply.Substring(space));
 				msgarray.Add(new Message(reply.Substring(0, space), length));
+
+				if(single)
+				{
+					break;
+				}
 
 				reply = connection.ReadLine();
 			}

@@ -223,9 +223,9 @@ namespace PELRILOR.Web.Mail.Mime
 			for( int characterValue = 9; characterValue <= 32; characterValue++ )
 			{
 				char toReplace = (char) characterValue;
-				// Codes 9 to 32 (tab through space) are escaped as uppercase hex, so a space
-				// becomes "=20". Codes below 16 produce a single hex digit, so a tab becomes "=9".
-				result = result.Replace(toReplace.ToString(), "=" + characterValue.ToString("X"));
+				// Codes 9 to 32 (tab through space) are escaped as two uppercase hex digits, so a
+				// space becomes "=20" and a tab "=09".
+				result = result.Replace(toReplace.ToString(), "=" + characterValue.ToString("X2"));
 			}
 
 			for( int characterValue = 127; characterValue <= 255; characterValue++ )

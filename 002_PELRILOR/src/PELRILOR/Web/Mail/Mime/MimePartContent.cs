@@ -28,6 +28,11 @@ namespace PELRILOR.Web.Mail.Mime
 			System.Collections.ArrayList parts = new System.Collections.ArrayList();
 			
 			string line				= reader.ReadLine();
+			// Lines before the first delimiter are a preamble, such as the blank line that begins
+			// the body of a nested multipart part.
+			while( line != null && line != "--" + content.Boundary )
+				line = reader.ReadLine();
+
 			// Reads parts while each begins with the opening delimiter, and stops at the closing
 			// delimiter or any other line.
 			while( line == "--" + content.Boundary )
@@ -69,7 +74,8 @@ namespace PELRILOR.Web.Mail.Mime
 			NameValueCollection headers;
 			GetHeaders(output.ToString(),out headers);
 
-			MimePartContent part = new MimePartContent(headers["content-type"],boundary,boundary,"");
+			// A nested multipart part has a boundary of its own, "" for any other part.
+			MimePartContent part = new MimePartContent(headers["content-type"],ExtractBoundary(headers["content-type"]) ?? "",boundary,"");
 			
 			foreach( string key in headers.AllKeys )
 				part.Headers[key] = headers[key];
