@@ -29,7 +29,7 @@ wait_port() {
 start() {
 	install || return 1
 	stop 2>/dev/null
-	rm -rf "$run/home"
+	rm -rf "$run/home" "$FTP_ROOT/tests"
 	mkdir -p "$run" /var/run/vsftpd/empty "$MAILDIR"/{new,cur,tmp}
 	chmod 755 "$run"
 	id "$FTP_USER" >/dev/null 2>&1 || useradd -m -s /bin/bash "$FTP_USER"

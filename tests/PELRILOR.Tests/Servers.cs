@@ -30,7 +30,7 @@ static class Servers
     [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public static string NewFtpDir()
     {
-        string name = "t" + Guid.NewGuid().ToString("N")[..12];
+        string name = "tests/" + Guid.NewGuid().ToString("N")[..12];
         Directory.CreateDirectory(FtpPath(name));
         File.SetUnixFileMode(FtpPath(name), (UnixFileMode)0b111_111_111);
         return name;
