@@ -59,7 +59,9 @@ static class Servers
         {
             foreach (string f in Directory.GetFiles(maildir, "*", SearchOption.AllDirectories))
             {
-                string text = File.ReadAllText(f);
+                string text;
+                try { text = File.ReadAllText(f); }
+                catch (FileNotFoundException) { continue; } // dovecot moved it from new to cur
                 if (text.Contains(marker))
                     return text;
             }
