@@ -1,5 +1,8 @@
 using PELRILOR.Web.Ftp;
 
+// The test servers run on Debian (tests/servers.sh).
+[assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
+
 namespace PELRILOR.Tests;
 
 /// <summary>
@@ -27,7 +30,6 @@ static class Servers
     public static string FtpPath(string name) => Path.Combine(Env("FTP_ROOT"), name);
 
     /// <summary>A new folder on the FTP server that the FTP user may write in; returns its name.</summary>
-    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public static string NewFtpDir()
     {
         string name = "tests/" + Guid.NewGuid().ToString("N")[..12];
@@ -37,7 +39,6 @@ static class Servers
     }
 
     /// <summary>Stores a file on the FTP server at "/" + name, writable by the FTP user.</summary>
-    [System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
     public static void PutFtpFile(string name, byte[] data)
     {
         File.WriteAllBytes(FtpPath(name), data);

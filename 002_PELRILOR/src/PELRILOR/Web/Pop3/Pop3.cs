@@ -374,7 +374,7 @@ namespace PELRILOR.Web.Pop3
 			ArrayList msgarray = new ArrayList();
 
 			// with an id the server answers with that message on the "+OK" line alone, and no "." follows
-			bool single = msgid.Length > 0;
+			bool single = !string.IsNullOrEmpty(msgid);
 			reply = single ? reply.Substring(4) : connection.ReadLine();
 			
 			while(reply != ".")
