@@ -11,11 +11,20 @@ namespace valtaLio
     /// </summary>
     public static class QuasalorStrCoder
     {
+        /// <summary>
+        /// AES under the SHA-256 hash of the key string, the same for both directions.
+        /// </summary>
+        private static Aes CreateAes(string _key)
+        {
+            Aes aes = Aes.Create();
+            aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(_key));
+            return aes;
+        }
+
         public static string strEncryptPublic(string _text, string _key)
         {
-            using (Aes aes = Aes.Create())
+            using (Aes aes = CreateAes(_key))
             {
-                aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(_key));
                 byte[] cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(_text), aes.IV);
                 byte[] result = new byte[aes.IV.Length + cipher.Length];
                 aes.IV.CopyTo(result, 0);
@@ -32,9 +41,8 @@ namespace valtaLio
         public static string strDecryptPublic(string _text, string _key)
         {
             byte[] data = Convert.FromBase64String(_text);
-            using (Aes aes = Aes.Create())
+            using (Aes aes = CreateAes(_key))
             {
-                aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(_key));
                 int ivLength = aes.BlockSize / 8;
                 return Encoding.UTF8.GetString(aes.DecryptCbc(data.AsSpan(ivLength), data.AsSpan(0, ivLength)));
             }
