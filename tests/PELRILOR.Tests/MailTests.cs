@@ -26,7 +26,6 @@ public class MailTests
     /// <summary>The id and text of the message in the mailbox that holds the marker.</summary>
     static (string id, string text) Fetch(Pop3 pop3, string marker)
     {
-        Servers.StoredMail(marker);
         foreach (Message m in pop3.List(""))
         {
             string text = pop3.Retrieve(m.Id);
