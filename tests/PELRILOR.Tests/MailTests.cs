@@ -149,11 +149,16 @@ public class MailTests
     [Fact]
     public void QuotedPrintableRoundTripsATabAnEqualsSignAndANonAsciiCharacter()
     {
-        string line = "a\tb=c \u00e9";
+        // Long enough for two soft breaks, each of which would cut an escape.
+        string line = "a\tb=c \u00e9" + string.Concat(Enumerable.Repeat("\u00e9t\u00e9 \u00e0 ", 9));
 
         string encoded = FileAttachment.ToQuotedPrintable(line);
 
-        Assert.Equal("a=09b=3Dc=20=E9", encoded.TrimEnd());
+        Assert.StartsWith("a=09b=3Dc=20=E9=E9t=E9=20=E0=20", encoded);
+        string[] lines = encoded.Substring(0, encoded.Length - 2).Split("\r\n");
+        Assert.Equal(3, lines.Length);
+        Assert.All(lines, l => Assert.True(l.Length <= 76 && !l.Contains('\n'), l));
+        Assert.EndsWith("\r\n", encoded);
         Assert.Equal(line + "\r\n", FileAttachment.FromQuotedPrintable(encoded));
     }
 }

@@ -34,9 +34,10 @@ namespace valtaLio
         }
 
         /// <summary>
-        /// Gives back the text that strEncryptPublic encrypted with the same key. A wrong key or
-        /// text that was not encrypted this way throws a CryptographicException or a
-        /// FormatException.
+        /// Gives back the text that strEncryptPublic encrypted with the same key. Nothing
+        /// authenticates the cipher text: a wrong key mostly throws a CryptographicException, but
+        /// about one time in 256 it gives other text. Text that is not Base64 throws a
+        /// FormatException, and Base64 of fewer than 16 bytes an ArgumentOutOfRangeException.
         /// </summary>
         public static string strDecryptPublic(string _text, string _key)
         {

@@ -191,7 +191,7 @@ namespace PELRILOR.Web.Mail.Mime
 				string line = input.ReadLine();
 				// Each source line is encoded on its own, and its line break is written as a plain
 				// CRLF rather than encoded.
-				output.WriteLine(ConvertToQuotedPrintable(line));
+				output.Write(ConvertToQuotedPrintable(line) + "\r\n");
 			}
 		}
 
@@ -234,11 +234,15 @@ namespace PELRILOR.Web.Mail.Mime
 				result = result.Replace(toReplace.ToString(), "=" + characterValue.ToString("X"));
 			}
 
-			// A soft break "=\r\n" is inserted at every 76th position of the growing string. The
-			// inserted three characters count toward the next step, so for example a 200-character
-			// line gets breaks at 76 and 152.
-			for( int i = 76; result.Length > i; i = i+76 )
+			// A soft break "=\r\n" ends a line after at most 75 characters, so with its "=" no line
+			// is longer than 76. A break that would cut an escape moves back before it, and the
+			// next line starts after the three inserted characters.
+			for( int i = 75; result.Length > i+1; i = i+78 )
+			{
+				if( result[i-1] == '=' ) i -= 1;
+				else if( result[i-2] == '=' ) i -= 2;
 				result = result.Insert(i,"=\r\n");
+			}
 
 			return result.ToString();
 		}
