@@ -169,7 +169,7 @@ namespace PELRILOR.Web.Mail
 				sb = sb.Append("<" + a.Address + ">,");
 			}
 
-			// remove last ',
+			// remove last ','
 			if(sb.Length > 0)
 			{
 				sb = sb.Remove(sb.Length - 1, 1);
