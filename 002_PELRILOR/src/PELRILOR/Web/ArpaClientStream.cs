@@ -59,7 +59,8 @@ namespace PELRILOR.Web
 				Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				IPHostEntry h = Dns.GetHostEntry(ip);
 
-				s.Connect(new IPEndPoint(h.AddressList[0], port));
+				// The socket is IPv4, so it connects to the host's first IPv4 address.
+				s.Connect(new IPEndPoint(Array.Find(h.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork), port));
 				return new ArpaClientStream(s);
 			}
 			catch(Exception e)
@@ -95,7 +96,7 @@ namespace PELRILOR.Web
 				socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				IPHostEntry h = Dns.GetHostEntry(ip);
 
-				socket.Connect(new IPEndPoint(h.AddressList[0], port));
+				socket.Connect(new IPEndPoint(Array.Find(h.AddressList, a => a.AddressFamily == AddressFamily.InterNetwork), port));
 
 				return new ArpaClientStream(socket);
 			}

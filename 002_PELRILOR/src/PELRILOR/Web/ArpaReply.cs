@@ -89,7 +89,8 @@ namespace PELRILOR.Web
 		/// <returns>A hash code that represents this object.</returns>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			// From the reply code, which is all that == compares.
+			return this.ReplyCode.GetHashCode();
 		}
 
 		/// <summary>
@@ -100,12 +101,13 @@ namespace PELRILOR.Web
 		/// <returns>true or false.</returns>
 		public static bool operator == (ArpaReply lhs, ArpaReply rhs)
 		{
-			if(lhs == null && rhs == null)
+			// The casts to object keep these null checks from calling this operator again.
+			if((object)lhs == null && (object)rhs == null)
 			{
 				return true;
 			}
 
-			if(lhs == null || rhs == null)
+			if((object)lhs == null || (object)rhs == null)
 			{
 				return false;
 			}
@@ -121,7 +123,7 @@ namespace PELRILOR.Web
 		/// <returns>true or false.</returns>
 		public static bool operator != (ArpaReply lhs, ArpaReply rhs)
 		{
-			return (!(lhs.ReplyCode == rhs.ReplyCode));
+			return (!(lhs == rhs));
 		}
 
 		/// <summary>

@@ -100,7 +100,7 @@ namespace PELRILOR.Web.Ftp
 		/// to the FTP API.</param>
 		/// <param name="ip">Returns the IP address of the FTP server to connect to.</param>
 		/// <param name="port">Returns the port the FTP server is listening on.</param>
-		protected void CreatePassiveParameter(string param, out string ip, out short port)
+		protected void CreatePassiveParameter(string param, out string ip, out int port)
 			{
 			// Expects exactly six comma-separated values, h1,h2,h3,h4,p1,p2. Any other count
 			// throws.
@@ -111,9 +111,10 @@ namespace PELRILOR.Web.Ftp
 
 			try
 				{
-				// The port is p1 * 256 + p2. For example "4,1" gives 4 * 256 + 1 = 1025.
-				port = (short) (256 * short.Parse(p[4]));
-				port += short.Parse(p[5]);
+				// The port is p1 * 256 + p2, computed in int so the full 0 to 65535 range fits. For
+				// example "4,1" gives 4 * 256 + 1 = 1025.
+				port = 256 * int.Parse(p[4]);
+				port += int.Parse(p[5]);
 				}
 			catch
 				{
@@ -162,10 +163,8 @@ namespace PELRILOR.Web.Ftp
 				int port = 256 * int.Parse(param[4]);
 				port += int.Parse(param[5]);
 				IPEndPoint proxyEp;
-				Dns.GetHostEntry(ip);
-				// The dotted address is passed through Dns.GetHostEntry and the first address in
-				// the list is used.
-				proxyEp = new IPEndPoint(Dns.GetHostEntry(ip).AddressList[0],port);
+				// The dotted address is used as it is, with no name lookup.
+				proxyEp = new IPEndPoint(IPAddress.Parse(ip),port);
 				s.Connect(proxyEp);
 				return s;
 				}
@@ -194,16 +193,14 @@ namespace PELRILOR.Web.Ftp
 		/// server as the parameter to the PORT command of the FTP API.</returns>
 		private string CreatePortParameter(Socket socket)
 			{
-			// The address announced in PORT is the first entry of the local host's address list,
-			// the same address the listener is bound to.
-			IPHostEntry localhost = Dns.GetHostEntry(Dns.GetHostName());
+			// The address announced in PORT is the one the listener is bound to.
 
 			//array to store the values of the IP address
 			string[] ip = new string[4];
 
 			//used to build up each IP address value
 			int i = 0;
-			IEnumerator numerator = localhost.AddressList[0].ToString().GetEnumerator();
+			IEnumerator numerator = ((IPEndPoint)socket.LocalEndPoint).Address.ToString().GetEnumerator();
 			for (; i < 4; i ++)
 				{
 				//grab the first character of the address or token
@@ -236,8 +233,8 @@ namespace PELRILOR.Web.Ftp
 		/// <returns>Returns the listener or blocking socket.</returns>
 		private Socket SpawnDataConnection()
 			{
-			//figure out the IP address of the local machine
-			IPAddress localIp = Dns.GetHostEntry(Dns.GetHostName()).AddressList[0];
+			//figure out the IP address of the local machine: the first IPv4 one, as the socket is IPv4
+			IPAddress localIp = Array.Find(Dns.GetHostEntry(Dns.GetHostName()).AddressList, a => a.AddressFamily == AddressFamily.InterNetwork);
 
 			//create an endpoint on this machine for port 0 (let the OS grab a port; we will use it..)
 			IPEndPoint localEp = new IPEndPoint(localIp, 0);
@@ -360,8 +357,8 @@ namespace PELRILOR.Web.Ftp
 			// socket is separate and stays open for the transfer.
 			try
 				{
-				//allow attempt for 1000 microseconds...
-				if (listener.Poll(1000, SelectMode.SelectRead)) //are we allowed to read?..
+				//allow the server 30 seconds (in microseconds) to connect back...
+				if (listener.Poll(30000000, SelectMode.SelectRead)) //are we allowed to read?..
 					return listener.Accept();
 				else
 					throw new ApplicationException("No incoming connection requests were detected.");
@@ -1185,6 +1182,11 @@ namespace PELRILOR.Web.Ftp
 				// transfer-complete reply only after the data connection is closed.
 				dar.Thread.Join();
 
+				// An error from the transfer thread is rethrown on the caller's thread, as
+				// Transfer does.
+				if (dar.Error != null)
+					throw dar.Error;
+
 				//--get the downloaded file count...
 				serverOutput.WriteLine(Connection.ReceiveReply());
 				return dar.BytesTransferred;
@@ -1337,6 +1339,9 @@ namespace PELRILOR.Web.Ftp
 			// Join comes before reading the final reply, which the server sends after the data
 			// connection closes.
 			dar.Thread.Join();
+
+			if (dar.Error != null)
+				throw dar.Error;
 
 			//--get the uploaded file server response...
 			serverOutput.WriteLine(Connection.ReceiveReply());

@@ -253,10 +253,9 @@ namespace PELRILOR.Web.Ftp
 			if (tmp == null)
 				throw new ArgumentException("obj is not of type FileNode.", "obj");
 
-			// Compares the other node's name to this one. That reverses the usual order, so
-			// sorting with this method puts names in descending order. String.CompareTo is
-			// culture-sensitive.
-			return tmp.Name.CompareTo(this.Name);
+			// Compares this node's name to the other one, so sorting puts names in ascending
+			// order. String.CompareTo is culture-sensitive.
+			return this.Name.CompareTo(tmp.Name);
 			}
 
 		/// <summary>
@@ -276,7 +275,8 @@ namespace PELRILOR.Web.Ftp
 		/// <returns></returns>
 		public override int GetHashCode()
 			{
-			return base.GetHashCode();
+			// From FullName, as Equals is, so equal nodes hash alike.
+			return FullName.GetHashCode();
 			}
 
 		/// <summary>

@@ -112,8 +112,11 @@ namespace PELRILOR.Web.Ftp {
 						return false;
 					}
 
+				// APPE, like STOR, starts on 150, or on 125 when the data connection is already open.
 				case FtpCommand.Appe:
-					if (serverReply.ReplyCode == 150) {
+					if ((serverReply.ReplyCode == 150) ||
+						(serverReply.ReplyCode == 125)) {
+
 						return true;
 					} else {
 						return false;

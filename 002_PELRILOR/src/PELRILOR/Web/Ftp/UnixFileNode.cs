@@ -227,9 +227,8 @@ namespace PELRILOR.Web.Ftp {
 					if (permissions[0] == char.Parse("d")) { // Directory.  Else, it is a file.
 						directory = true;
 					} else if (permissions[0] == char.Parse("l")) { // Symbolic link.  Else no symbolic link.
-						// Symbolic links are treated as directories so GetDirectories returns them
-						// and DeleteDirectory records their targets instead of deleting them as
-						// files.
+						// Symbolic links are treated as directories so GetDirectories returns them;
+						// Delete and DeleteDirectory remove the link itself, never its target.
 						directory = true;
 						isLink = true;
 					} else {
@@ -274,15 +273,12 @@ namespace PELRILOR.Web.Ftp {
 					// it, assuming single spaces, e.g. "lnk -> /x" gives "lnk" and "/x".
 					name = text.Substring(0, text.IndexOf("->") - 1);
 					links2 = text.Substring(text.IndexOf("->") + 3);
-					// For a link the full name becomes the link target, not the path of the link
-					// itself.
-					realAbsolutePath = links2;
+				}
+				// A link's full name is the path of the link itself; its target is SymbolicLinkTo.
+				if (realAbsolutePath.EndsWith("/")) {
+					realAbsolutePath += name;
 				} else {
-					if (realAbsolutePath.EndsWith("/")) {
-						realAbsolutePath += name;
-					} else {
-						realAbsolutePath += "/" + name;
-					}
+					realAbsolutePath += "/" + name;
 				}
 
 				// Convert Date corresponding to above information.
@@ -350,12 +346,11 @@ namespace PELRILOR.Web.Ftp {
 		/// </remarks>
 		public override void Delete(DirectoryList list, TextWriter clientOutput, TextWriter serverOutput) {
 			// Directories are emptied depth first, then removed with RMD in the order collected,
-			// so children come before their parents.
-			if (this.IsDirectory) {
+			// so children come before their parents. A symbolic link is deleted as a file.
+			if (this.IsDirectory && !this.IsSymbolicLink) {
 				ArrayList seenDirs = new ArrayList();
 				DeleteDirectory(list, clientOutput, serverOutput, seenDirs);
-				// Link targets are in this list too, so RMD is also sent for the directories that
-				// symbolic links point to; RMD replies are logged but not checked.
+				// RMD replies are logged but not checked.
 				foreach (String s in seenDirs) {
 					clientOutput.WriteLine(list.Connection.SendCommand(FtpCommand.Rmd, s));
 					serverOutput.WriteLine(list.Connection.ReceiveReply());
@@ -402,11 +397,9 @@ namespace PELRILOR.Web.Ftp {
 				// forever.
 				if ((node.Name != ".") && (node.Name != "..")) {
 					if (node.IsSymbolicLink) {
-						// Links are not followed, only recorded, so a link cycle cannot recurse
-						// without end; the Contains check keeps each path once.
-						if (!seenDirs.Contains(node.SymbolicLinkTo)) {
-							seenDirs.Add(node.SymbolicLinkTo);
-						}
+						// Links are not followed but deleted themselves, so a link cycle cannot
+						// recurse without end and the target stays as it is.
+						node.DeleteFile(list, clientOutput, serverOutput);
 					} else {
 						node.DeleteDirectory(list, clientOutput, serverOutput, seenDirs);
 					}
