@@ -1,3 +1,4 @@
+using System.Globalization;
 using PELRILOR.Web.Mail;
 using PELRILOR.Web.Mail.Mime;
 using PELRILOR.Web.Pop3;
@@ -47,8 +48,13 @@ public class MailTests
         msg.Cc.Add(new ArpaMailAddress("Carol", "carol@x.test"));
         msg.Bcc.Add(new ArpaMailAddress("Dan", "dan@x.test"));
         msg.Message = "hello";
+        msg.Date = new DateTime(2026, 12, 13, 10, 0, 0);
 
-        Smtp.Send(Servers.SmtpHost, msg);
+        // The Date header is RFC 822's English whatever the culture.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { Smtp.Send(Servers.SmtpHost, msg); }
+        finally { CultureInfo.CurrentCulture = culture; }
 
         string stored = Servers.StoredMail(marker).Replace("\r\n", "\n").Replace("\n", "\r\n");
         System.Net.Mail.MailAddressCollection to = new System.Net.Mail.MailAddressCollection();
@@ -56,6 +62,7 @@ public class MailTests
         Assert.Equal(new[] { "alice@x.test", "bob@x.test" }, to.Select(a => a.Address).OrderBy(a => a));
         Assert.Equal("\"Carol\" <carol@x.test>", Header(stored, "Cc"));
         Assert.Equal("text " + marker, Header(stored, "Subject"));
+        Assert.StartsWith("Sun, 13 Dec 2026 10:00:00 ", Header(stored, "Date"));
         Assert.DoesNotContain("dan@", stored.Substring(0, stored.IndexOf("\r\n\r\n")).Replace("X-RcptTo: " + Header(stored, "X-RcptTo"), ""));
         Assert.Contains("dan@x.test", Header(stored, "X-RcptTo"));
     }
@@ -101,6 +108,41 @@ public class MailTests
         Assert.Equal(new[] { "text/plain", "text/html" }, inner.Select(p => p.ContentType));
         Assert.Equal(new[] { "alternative text", "<p>html</p>" }, inner.Select(p => p.Content.Trim()));
         Assert.Equal(bytes, Convert.FromBase64String(parts[2].Content));
+    }
+
+    /// <summary>Runs a parse that must end, and fails if it has not within seconds.</summary>
+    static T Ends<T>(Func<T> parse)
+    {
+        Task<T> task = Task.Run(parse);
+        Assert.True(task.Wait(5000), "the parse did not end");
+        return task.Result;
+    }
+
+    [Fact]
+    public void MimeParseTakesBareBoundariesHeadersWithoutASpaceAndTextThatEndsEarly()
+    {
+        MimePartContent whole = MimePartContent.Parse("Content-Type: multipart/mixed; boundary=b1\r\n\r\n--b1\r\nContent-Type:text/plain\r\n\r\none\r\n" +
+            "--b1\r\nContent-Type: text/html\r\nX-Note: a\r\n folded\r\n\r\ntwo\r\nlast line");
+        Assert.Equal("b1", whole.Boundary);
+        MimePartContent[] parts = Ends(() => MimePartContent.Parse(whole));
+        Assert.Equal(new[] { "text/plain", "text/html" }, parts.Select(p => p.ContentType));
+        Assert.Equal("two\nlast line\n", parts[1].Content.Replace("\r\n", "\n"));
+
+        // Parts that the text ends in, in the body or in the headers.
+        Assert.Equal("body\n", Ends(() => MimePartContent.Parse(new MimePartContent("multipart/mixed", "b2", "", "--b2\r\nContent-Type: text/plain\r\n\r\nbody"))).Single().Content.Replace("\r\n", "\n"));
+        Assert.Equal("text/plain", Ends(() => MimePartContent.Parse(new MimePartContent("multipart/mixed", "b3", "", "--b3\r\nContent-Type: text/plain"))).Single().ContentType);
+        Assert.Throws<ApplicationException>(() => MimePartContent.Parse(""));
+    }
+
+    [Fact]
+    public void AddressesAreOneByAddressInHashSetsAndCopyOutAsAddresses()
+    {
+        Assert.Single(new HashSet<ArpaMailAddress> { new ArpaMailAddress("A", "a@x.test"), new ArpaMailAddress("B", "A@X.test") });
+        MailAddressCollection to = new MailAddressCollection();
+        to.Add(new ArpaMailAddress("A", "a@x.test"));
+        IMailAddress[] copy = new IMailAddress[1];
+        to.CopyTo(copy, 0);
+        Assert.Equal("a@x.test", copy[0].Address);
     }
 
     [Fact]

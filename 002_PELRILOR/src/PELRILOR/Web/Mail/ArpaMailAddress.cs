@@ -93,7 +93,7 @@ namespace PELRILOR.Web.Mail
 			}
 			set
 			{
-				if(name == null)
+				if(value == null)
 				{
 					throw new System.InvalidOperationException("Name");
 				}
@@ -114,7 +114,7 @@ namespace PELRILOR.Web.Mail
 			}
 			set
 			{
-				if(this.address == null)
+				if(value == null)
 				{
 					throw new System.InvalidOperationException("Address");
 				}
@@ -183,8 +183,8 @@ namespace PELRILOR.Web.Mail
 
 				displayname = value.Substring(first + 1, (second - first) - 1);
 
-				// remove the displayname from the value.
-				value = value.Substring(second);
+				// remove the displayname, closing quote included, from the value.
+				value = value.Substring(second + 1);
 			}
 
 			// locate an address in this value.
@@ -242,7 +242,8 @@ namespace PELRILOR.Web.Mail
 		/// <returns>A hash code that represents this object.</returns>
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			// From the address, ignoring case, as == compares.
+			return this.Address.ToLower().GetHashCode();
 		}
 
 		/// <summary>

@@ -223,7 +223,7 @@ namespace PELRILOR.Web.Mail
 			}
 			set
 			{
-				if(this.message == null)
+				if(value == null)
 				{
 					throw new System.InvalidOperationException("message");
 				}
@@ -275,7 +275,8 @@ namespace PELRILOR.Web.Mail
 				throw new ArgumentNullException("stream");
 			}
 
-			stream.Write(MakeTransparent(SingleLine("Date: " + this.Date.ToString("ddd, dd MMM yyyy HH:mm:ss zz00"))));
+			// RFC 822 day and month names are English whatever the current culture.
+			stream.Write(MakeTransparent(SingleLine("Date: " + this.Date.ToString("ddd, dd MMM yyyy HH:mm:ss zz00", System.Globalization.CultureInfo.InvariantCulture))));
 			stream.Write(MakeTransparent(SingleLine("From: " + this.From?.ToString())));
 			stream.Write(MakeTransparent(SingleLine("Subject: " + this.Subject)));
 
@@ -285,7 +286,10 @@ namespace PELRILOR.Web.Mail
 			stream.WriteAsIs(MakeTransparent("Cc: "));
 			stream.Write(MakeTransparent(SingleLine(this.Cc.ToString())));
 
-			stream.Write(MakeTransparent(SingleLine("Reply-To: " + this.ReplyTo?.ToString())));
+			if(this.ReplyTo != null)
+			{
+				stream.Write(MakeTransparent(SingleLine("Reply-To: " + this.ReplyTo.ToString())));
+			}
 
 			if(this.messageid != null)
 			{

@@ -151,7 +151,8 @@ namespace PELRILOR.Web.Mail
 		/// <param name="index">The the position to start copying from in the array.</param>
 		public void CopyTo(Array array, int index)
 		{
-			addresses.CopyTo(array, index);
+			// The addresses, not the Hashtable's key and value pairs.
+			addresses.Values.CopyTo(array, index);
 		}
 
 		/// <summary>

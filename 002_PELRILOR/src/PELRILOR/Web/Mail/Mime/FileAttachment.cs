@@ -24,7 +24,7 @@ namespace PELRILOR.Web.Mail.Mime
 		/// <param name="boundary">Identifies the start and end of the MIME part.</param>
 		/// <param name="messageBoundary">Identifies the start and end of the message part.</param>
 		/// <param name="filename">Filename and path of the file to embed. This will also be the name of the file when mail clients receive the file.</param>
-		public FileAttachment(string contentType, string boundary, string messageBoundary,string filename) : base(contentType, messageBoundary, messageBoundary)
+		public FileAttachment(string contentType, string boundary, string messageBoundary,string filename) : base(contentType, boundary, messageBoundary)
 		{
 			if( filename == null )
 				throw new ArgumentNullException("filename");
@@ -116,7 +116,7 @@ namespace PELRILOR.Web.Mail.Mime
 			get { return name; }
 			set 
 			{
-				if( name == null )
+				if( value == null )
 					throw new InvalidOperationException("Name cannot be set to null.");
 
 				// The content type must already hold "; name=\"" or the setter throws after name
@@ -392,7 +392,8 @@ namespace PELRILOR.Web.Mail.Mime
 
 			try
 			{
-				FileStream ouputStream = new FileStream(this.Filename, FileMode.Open, FileAccess.Read, FileShare.Read);
+				// Disposed at the end of the block even when writing to the stream fails.
+				using FileStream ouputStream = new FileStream(this.Filename, FileMode.Open, FileAccess.Read, FileShare.Read);
 				
 				this.ToBase64(ouputStream,stream);
 			

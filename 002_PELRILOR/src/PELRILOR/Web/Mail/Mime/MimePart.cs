@@ -127,7 +127,8 @@ namespace PELRILOR.Web.Mail.Mime
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			// From the content type, ignoring case, which every equal part shares.
+			return ContentType.ToLower().GetHashCode();
 		}
 		#endregion
 
@@ -135,7 +136,7 @@ namespace PELRILOR.Web.Mail.Mime
 		
 		/// <summary>
 		/// Returns how many lines were read, header block included, so the caller can skip past it.
-		/// Each header line must contain ":" followed by one separator character.
+		/// Each header line must contain ":"; the white space after it is skipped.
 		/// </summary>
 		public static int GetHeaders(string data, out NameValueCollection values)
 		{
@@ -150,12 +151,13 @@ namespace PELRILOR.Web.Mail.Mime
 			string key			= null;
 			string val			= null;
 
-			while( line != "" )
+			// Ends at the blank line after the headers, or at the end of the data.
+			while( !string.IsNullOrEmpty(line) )
 			{
 				int keyValueIdx = line.IndexOf(":");
 				key = line.Substring(0,keyValueIdx).ToLower();
-				// Skips ": " by assuming exactly one space after the colon.
-				val = line.Substring(keyValueIdx + 2);
+				// Skips the colon and any white space after it, so "a:b", "a: b" and "a:" all work.
+				val = line.Substring(keyValueIdx + 1).TrimStart();
 				
 				// A value ending in ';' continues on the next line, which is joined with CRLF.
 				while( val.EndsWith(";") )
@@ -176,7 +178,7 @@ namespace PELRILOR.Web.Mail.Mime
 				// character is dropped and the rest is appended.
 				if( line.StartsWith(" ") || line.StartsWith("\t") )
 				{
-					while( line.StartsWith(" ") || line.StartsWith("\t") )
+					while( line != null && (line.StartsWith(" ") || line.StartsWith("\t")) )
 					{
 						val += line.Substring(1);
 																		
@@ -198,10 +200,13 @@ namespace PELRILOR.Web.Mail.Mime
 			if( idx < 0 ) 
 				return null;
 
-			// Skips "boundary=" (9 characters) plus an opening quote, so the value must be quoted.
-			idx = idx + 10;
-			int lastIdx = contentType.IndexOf("\"",idx+2);
-			return contentType.Substring(idx,lastIdx - idx);
+			// Skips "boundary=" (9 characters). A quoted value ends at its closing quote, a bare one
+			// at a ';', white space or the end of the text.
+			idx = idx + 9;
+			if( idx < contentType.Length && contentType[idx] == '"' )
+				return contentType.Substring(idx + 1,contentType.IndexOf("\"",idx + 1) - idx - 1);
+			int lastIdx = contentType.IndexOfAny(new char[] {';',' ','\t','\r','\n'},idx);
+			return lastIdx < 0 ? contentType.Substring(idx) : contentType.Substring(idx,lastIdx - idx);
 		}
 
 		#region [ Operators ]

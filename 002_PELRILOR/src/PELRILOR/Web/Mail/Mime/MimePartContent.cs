@@ -59,9 +59,8 @@ namespace PELRILOR.Web.Mail.Mime
 			line				= data.ReadLine();
 			StringWriter output = new StringWriter();
 
-			// Header lines run until the first blank line. Input that ends before a blank line
-			// makes ReadLine return null and breaks the loop test.
-			while( line != "" )
+			// Header lines run until the first blank line, or the end of the input.
+			while( !string.IsNullOrEmpty(line) )
 			{
 				output.WriteLine( line );
 				line = data.ReadLine();
@@ -84,8 +83,8 @@ namespace PELRILOR.Web.Mail.Mime
 			line   = data.ReadLine();
 			
 			// The body runs up to the next delimiter, and that delimiter line is handed back
-			// through line.
-			while( line != "--" + boundary && line != "--" + boundary + "--" )
+			// through line; at the end of the input line is null.
+			while( line != null && line != "--" + boundary && line != "--" + boundary + "--" )
 			{
 				output.WriteLine(line);
 				line = data.ReadLine();
@@ -162,8 +161,9 @@ namespace PELRILOR.Web.Mail.Mime
 				{
 					if( reader.Peek() == -1 )
 					{
-						// When input runs out, the closing delimiter is written anyway so the
-						// content stays terminated.
+						// When input runs out, the last line is kept and the closing delimiter is
+						// written anyway so the content stays terminated.
+						output.WriteLine(line);
 						line = "--" + boundary + "--";
 						break;
 					}
