@@ -62,6 +62,12 @@ public class ValtaLioTests
         Assert.Equal(3, d.RemoveByValue(2));
         Assert.Equal(new[] { "e" }, d.Keys);
 
+        QuasalorDictionary<string, string> nulls = new QuasalorDictionary<string, string>();
+        nulls.Add("n", null);
+        nulls.Add("v", "x");
+        Assert.Equal("v", nulls.GetKey("x"));
+        Assert.Equal("n", nulls.GetKey(null));
+
         QuasalorDictionary<string, int> read = RoundTrip(d, typeof(Dictionary<string, int>));
         Assert.Equal(d.GetDictionary(false), read.GetDictionary(false));
 

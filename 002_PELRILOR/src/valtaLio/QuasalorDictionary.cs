@@ -111,7 +111,8 @@ namespace valtaLio
         public T1 GetKey(T2 _value, T1 _ifNotFound = default(T1))
         {
             // Returns the first matching key in enumeration order, or _ifNotFound if none matches.
-            foreach (T1 k in D.Keys) if (D[k].Equals(_value)) return k;
+            // object.Equals lets a null value match null and pass any other value.
+            foreach (T1 k in D.Keys) if (Equals(D[k], _value)) return k;
             return _ifNotFound;
         }
       

@@ -80,15 +80,16 @@ namespace valtaLio.FTP
             if (debug) { NotifyQuasalorFtpCommandsLogLine(string.Format("ftpDir + ftpDir: [{0}{1}]", hostName, ftpDir)); }
 
             // The path is rebuilt one level at a time and MKD is sent for each prefix, because one
-            // MKD cannot create several missing levels. For example, "a/b/c/" gives MKD "/a", then
-            // "/a/b", then "/a/b/c". Empty segments from doubled or trailing slashes are skipped.
+            // MKD cannot create several missing levels. For example, "a/b/c/" gives MKD "a", then
+            // "a/b", then "a/b/c", below hostName's folder as the upload's path is. Empty segments
+            // from doubled or trailing slashes are skipped.
             string[] dirs = ftpDir.Split('/');
             ftpDir = "";
             foreach (String d in dirs)
             {
                 if (d.Trim().Length > 0)
                 {
-                    ftpDir += "/" + d;
+                    ftpDir += (ftpDir.Length > 0 ? "/" : "") + d;
                     if (debug) { NotifyQuasalorFtpCommandsLogLine(string.Format("will create path: [{0}{1}]", hostName, ftpDir)); }
 
                     try
@@ -202,7 +203,7 @@ namespace valtaLio.FTP
 
             localFileFull = localFile;
             if (localDir.Length > 0) { localFileFull = Path.Join(localDir, localFileFull); }
-            else { localDir = Path.GetDirectoryName(localFileFull); }
+            else { localDir = Path.GetDirectoryName(Path.GetFullPath(localFileFull)); } // a bare name: the current folder
 
 
             if (debug) { NotifyQuasalorFtpCommandsLogLine(string.Format("hostName: [{0}] usr: [{1}] pwd: [{2}]", hostName, usr, "***")); }
@@ -504,6 +505,10 @@ namespace valtaLio.FTP
                     if (r < 0) { throw (new Exception("Error renaming ftp file: [" + m + "]")); }
                 }
 
+                // Closing the request stream reads the server's final reply to the transfer, so a
+                // refused upload fails here, before it counts as done.
+                if (requestStream != null) { requestStream.Close(); requestStream = null; }
+
                 resultValue = totalBytesWritten;
 
                 // Copy and delete failures are logged only. They do not change resultValue,
@@ -627,7 +632,8 @@ namespace valtaLio.FTP
                     lines.Add(
                         new FtpListingLine(new SqlString("ok"),
                             new SqlString(item.ToString()),
-                            new SqlInt32(int.Parse(item.Length.ToString())),
+                            // A size beyond the INT column is NULL, and the row is kept.
+                            item.Length <= int.MaxValue ? new SqlInt32((int)item.Length) : SqlInt32.Null,
 
                             new SqlDateTime(item.LastWriteTime),
                             item.IsDirectory,
