@@ -54,9 +54,11 @@ namespace PELRILOR.Web
 				throw new ArgumentOutOfRangeException("port", port, "The port number must be greater than zero.");
 			}
 
+			Socket s = null;
+
 			try
 			{
-				Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+				s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				IPHostEntry h = Dns.GetHostEntry(ip);
 
 				// The socket is IPv4, so it connects to the host's first IPv4 address.
@@ -65,6 +67,12 @@ namespace PELRILOR.Web
 			}
 			catch(Exception e)
 			{
+				// the socket that could not connect is released here, as no caller receives it.
+				if(s != null)
+				{
+					s.Close();
+				}
+
 				throw new ApplicationException("Unable to create an arpa stream for the following reason.: " + e.Message);
 			}
 		}
@@ -91,6 +99,8 @@ namespace PELRILOR.Web
 				throw new ArgumentOutOfRangeException("port", port, "The port number must be greater than zero.");
 			}
 
+			socket = null;
+
 			try
 			{
 				socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -102,6 +112,11 @@ namespace PELRILOR.Web
 			}
 			catch(Exception e)
 			{
+				if(socket != null)
+				{
+					socket.Close();
+				}
+
 				throw new ApplicationException("Unable to create an arpa stream connection for the following reason.: " + e.Message);
 			}
 		}

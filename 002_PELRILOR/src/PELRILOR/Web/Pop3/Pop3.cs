@@ -165,6 +165,7 @@ namespace PELRILOR.Web.Pop3
 
 			if(Pop3.IsSuccess(reply) == false)
 			{
+				connection.Close();
 				throw new ApplicationException(reply);
 			}
 
@@ -175,6 +176,7 @@ namespace PELRILOR.Web.Pop3
 
 			if(Pop3.IsSuccess(reply) == false)
 			{
+				connection.Close();
 				throw new ApplicationException(reply);
 			}
 
@@ -185,6 +187,7 @@ namespace PELRILOR.Web.Pop3
 
 			if(Pop3.IsSuccess(reply) == false)
 			{
+				connection.Close();
 				throw new ApplicationException(reply);
 			}
 
