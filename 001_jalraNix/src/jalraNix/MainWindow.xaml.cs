@@ -96,16 +96,20 @@ namespace jalraNix
 
         private void Btn_DBs_Decode_Pwd_Click(object sender, RoutedEventArgs e)
         {
+            // The key is the customer of the checked device; before a device check there is none.
+            if (resp_Device == null) return;
             edt_DBs_Pwd_Str.Text = valtaLio.QuasalorStrCoder.strDecryptPublic(edt_DBs_Pwd_Str.Text, resp_Device.CustomerId);
         }
 
         private void Btn_DBs_Encode_Pwd_Click(object sender, RoutedEventArgs e)
         {
+            if (resp_Device == null) return;
             edt_DBs_Pwd_Str.Text = valtaLio.QuasalorStrCoder.strEncryptPublic(edt_DBs_Pwd_Str.Text, resp_Device.CustomerId);
         }
 
         private void Btn_DBs_GetHash_Click(object sender, RoutedEventArgs e)
         {
+            if (resp_Device == null) return;
             string hash = valtaLio.QuasalorPublicUtils.EncryptDBs(dbs.ToList(), resp_Device.CustomerId);
             appData.dbs = hash;
             QuasalorUtils.SaveAppData(appData);
