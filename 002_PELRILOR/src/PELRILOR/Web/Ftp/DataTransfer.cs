@@ -1283,38 +1283,48 @@ namespace PELRILOR.Web.Ftp
 			{
 			Socket dataConnection = null;
 
-			// PORT or PASV is sent before STOR, REST or APPE.
-			dataConnection = CreateDataConnection(clientOutput, serverOutput);
-
-			ArpaReply reply;
-			switch (Mode)
+			try
 				{
-				case FileTransfer.TransferMode.Overwrite:
-					clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Stor, RemoteFilename));
-					reply = Connection.ReceiveReply();
-					serverOutput.WriteLine(reply);
-					if (!Connection.IsSuccess(FtpCommand.Retr, reply))
-						throw new ApplicationException(reply.ToString());
-					break;
+				// PORT or PASV is sent before STOR, REST or APPE.
+				dataConnection = CreateDataConnection(clientOutput, serverOutput);
 
-				case FileTransfer.TransferMode.Resume:
-					Restart(clientOutput, serverOutput);
-					goto case FileTransfer.TransferMode.Overwrite;
+				ArpaReply reply;
+				switch (Mode)
+					{
+					case FileTransfer.TransferMode.Overwrite:
+						clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Stor, RemoteFilename));
+						reply = Connection.ReceiveReply();
+						serverOutput.WriteLine(reply);
+						if (!Connection.IsSuccess(FtpCommand.Retr, reply))
+							throw new ApplicationException(reply.ToString());
+						break;
 
-				case FileTransfer.TransferMode.Append:
-					clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Appe, RemoteFilename));
-					reply = Connection.ReceiveReply();
-					serverOutput.WriteLine(reply);
-					if (!Connection.IsSuccess(FtpCommand.Appe, reply))
-						throw new ApplicationException(reply.ToString());
-					break;
+					case FileTransfer.TransferMode.Resume:
+						Restart(clientOutput, serverOutput);
+						goto case FileTransfer.TransferMode.Overwrite;
 
-				default:
-					throw new ApplicationException("Unsupported TransferMode.");
+					case FileTransfer.TransferMode.Append:
+						clientOutput.WriteLine(Connection.SendCommand(FtpCommand.Appe, RemoteFilename));
+						reply = Connection.ReceiveReply();
+						serverOutput.WriteLine(reply);
+						if (!Connection.IsSuccess(FtpCommand.Appe, reply))
+							throw new ApplicationException(reply.ToString());
+						break;
+
+					default:
+						throw new ApplicationException("Unsupported TransferMode.");
+					}
+
+				//start a thread to transfer the file over the data socket...
+				return base.BeginTransfer(true, dataConnection, serverOutput, callback);
 				}
-
-			//start a thread to transfer the file over the data socket...
-			return base.BeginTransfer(true, dataConnection, serverOutput, callback);
+			catch
+				{
+				// Only an upload that could not start closes the socket here; otherwise the
+				// transfer thread writes to it and closes it when the transfer ends.
+				CloseSocket(dataConnection);
+				throw;
+				}
 			}
 
 		/// <summary>
