@@ -516,20 +516,20 @@ namespace jalraNix
                             doEvents(0);
                         }
 
-                        string file_dir_targer = GetAppPath(_instruction.AppPath, f.Path);
-                        string file_path_targer = Path.Combine(file_dir_targer, f.Name); ;
+                        string file_dir_target = GetAppPath(_instruction.AppPath, f.Path);
+                        string file_path_target = Path.Combine(file_dir_target, f.Name);
 
-                        ensureInsideAppPath(file_path_targer);
+                        ensureInsideAppPath(file_path_target);
 
-                        createDir_IfNotExists(file_dir_targer);
+                        createDir_IfNotExists(file_dir_target);
 
-                        if (f.Replace || !File.Exists(file_path_targer))
+                        if (f.Replace || !File.Exists(file_path_target))
                         {
                             QuasalorLicApiResponse_GetProductInstallFile file = QuasalorLicWebServiceCaller.GetProductInstallFile(edt_DeviceId.Text, resp_Login.SessionId, productName, productVersion, _instruction.CompanyProductVersionId, f.Id);
 
                             if (file.Status.IsOk)
                             {
-                                WriteAllBytes(file_path_targer, file.File);
+                                WriteAllBytes(file_path_target, file.File);
                             }
                             else
                             {
