@@ -30,7 +30,9 @@ namespace PELRILOR.Web.Ftp
 		/// <summary>
 		/// Defaults to Binary in the constructor. DirectoryList switches it to Ascii.
 		/// </summary>
-		private TransferType type;		/// <summary>
+		private TransferType type;
+
+		/// <summary>
 		/// This method is called to open a data connection by the calling in the
 		/// inherited class.
 		/// </summary>
@@ -200,17 +202,17 @@ namespace PELRILOR.Web.Ftp
 
 			//used to build up each IP address value
 			int i = 0;
-			IEnumerator numerator = ((IPEndPoint)socket.LocalEndPoint).Address.ToString().GetEnumerator();
+			IEnumerator enumerator = ((IPEndPoint)socket.LocalEndPoint).Address.ToString().GetEnumerator();
 			for (; i < 4; i ++)
 				{
 				//grab the first character of the address or token
-				numerator.MoveNext();
+				enumerator.MoveNext();
 				// The MoveNext at the top of each pass steps past the dot that ended the previous
 				// part. At the end of the text MoveNext returns false, which ends the last part.
-				while (numerator.Current.ToString() != ".")
+				while (enumerator.Current.ToString() != ".")
 					{
-					ip[i] += numerator.Current.ToString();
-					if (!numerator.MoveNext())
+					ip[i] += enumerator.Current.ToString();
+					if (!enumerator.MoveNext())
 						break;
 					}
 				}
@@ -464,9 +466,6 @@ namespace PELRILOR.Web.Ftp
 
 			if (dataConnection == null)
 				throw new ArgumentNullException("dataConnection");
-
-			if (stream == null)
-				throw new ArgumentNullException("stream");
 
 			this.closeFileStream = closeFileStream;
 			this.fileStream = stream;

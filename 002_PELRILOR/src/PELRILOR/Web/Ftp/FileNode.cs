@@ -283,7 +283,7 @@ namespace PELRILOR.Web.Ftp
 		/// Determines if two objects are equal.
 		/// </summary>
 		/// <param name="lhs">The object to compare against.</param>
-		/// <param name="rhs">The object to be compared with  @e.</param>
+		/// <param name="rhs">The object to be compared with.</param>
 		/// <returns></returns>
 		public static bool operator==(FileNode lhs, FileNode rhs)
 			{
@@ -300,7 +300,7 @@ namespace PELRILOR.Web.Ftp
 		/// Determines if two objects are not equal.
 		/// </summary>
 		/// <param name="lhs">The object to compare against.</param>
-		/// <param name="rhs">The object to be compared with  @e.</param>
+		/// <param name="rhs">The object to be compared with.</param>
 		/// <returns></returns>
 		public static bool operator!=(FileNode lhs, FileNode rhs)
 			{

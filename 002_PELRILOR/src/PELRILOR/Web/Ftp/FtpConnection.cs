@@ -464,5 +464,5 @@ namespace PELRILOR.Web.Ftp {
 		protected ArpaClientStream CommandStream {
 			get { return cmdStream; }
 		}
-	} // Close class FTPConnection
+	} // Close class FtpConnection
 } // End of PELRILOR.Web.Ftp namespace

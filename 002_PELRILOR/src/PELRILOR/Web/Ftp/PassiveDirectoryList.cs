@@ -6,7 +6,7 @@ namespace PELRILOR.Web.Ftp {
 	/// <summary>
 	/// A directory list in which a data connection is initiated with the client.
 	/// </summary>
-	/// <seealso cref="PortDirectoryList"/>
+	/// <seealso cref="ActiveDirectoryList"/>
 	public class PassiveDirectoryList : DirectoryList {
 
 		/// <summary>

@@ -6,7 +6,7 @@ namespace PELRILOR.Web.Ftp {
 	/// <summary>
 	/// A file download in which a data connection is initiated with the client.
 	/// </summary>
-	/// <seealso cref="PortFileDownload"/>
+	/// <seealso cref="ActiveFileDownload"/>
 	public class PassiveFileDownload : FileDownload {
 
 		/// <summary>

@@ -6,7 +6,7 @@ namespace PELRILOR.Web.Ftp {
 	/// <summary>
 	/// A file upload in which a data connection is initiated with the client.
 	/// </summary>
-	/// <seealso cref="PortFileUpload"/>
+	/// <seealso cref="ActiveFileUpload"/>
 	public class PassiveFileUpload : FileUpload {
 
 		/// <summary>

@@ -174,11 +174,11 @@ namespace PELRILOR.Web.Ftp {
 				bool directory = false; // Determines if directory
 				bool isLink = false;    // Determines if file is a symbolic link.   
 				int year;               // Year
-				string symlinkstext = "";
+				string extension = "";
 
 				// At least nine space-separated pieces are needed: permissions, links, owner,
 				// group, size, month, day, time or year, and name.
-				if (text.Split(char.Parse(" ")).Length < 9) {
+				if (text.Split(' ').Length < 9) {
 					throw new ApplicationException();
 				}
 
@@ -199,7 +199,7 @@ namespace PELRILOR.Web.Ftp {
 					}
 					// The remainder after eight columns is the name, kept whole so names with
 					// spaces survive; for links it still holds "name -> target".
-					tokens[8] = text.ToString(); // Rest of it is name. May include spaces though.
+					tokens[8] = text; // Rest of it is name. May include spaces though.
 				} catch {
 					text = orgText;
 					for (int i = 0; i < 8; i++) { // Parsing information from the filenode.  All info 
@@ -214,7 +214,7 @@ namespace PELRILOR.Web.Ftp {
 							text = text.Remove(0, 1);
 						}
 					}
-					tokens[8] = text.ToString(); // Rest of it is name. May include spaces though.
+					tokens[8] = text; // Rest of it is name. May include spaces though.
 				}
 				string permissions = tokens[0];
 
@@ -224,9 +224,9 @@ namespace PELRILOR.Web.Ftp {
 												// listing format.
 					throw new ApplicationException();
 				} else {
-					if (permissions[0] == char.Parse("d")) { // Directory.  Else, it is a file.
+					if (permissions[0] == 'd') { // Directory.  Else, it is a file.
 						directory = true;
-					} else if (permissions[0] == char.Parse("l")) { // Symbolic link.  Else no symbolic link.
+					} else if (permissions[0] == 'l') { // Symbolic link.  Else no symbolic link.
 						// Symbolic links are treated as directories so GetDirectories returns them;
 						// Delete and DeleteDirectory remove the link itself, never its target.
 						directory = true;
@@ -237,7 +237,7 @@ namespace PELRILOR.Web.Ftp {
 						if (text.IndexOf(".") >= 0) {
 							// For plain files the extension is everything from the first dot, e.g.
 							// "a.tar.gz" gives ".tar.gz".
-							symlinkstext = text.Substring(text.IndexOf(".")); // Extension Parsing...
+							extension = text.Substring(text.IndexOf(".")); // Extension Parsing...
 						}
 					}
 				}
@@ -265,14 +265,14 @@ namespace PELRILOR.Web.Ftp {
 
 
 				// Determine the symbolic link and correct name of the file or directory based on the real path.
-				string links2 = null;
+				string linkTarget = null;
 
 				string name = text;
 				if (isLink) {
 					// The name ends one character before "->" and the target starts three after
 					// it, assuming single spaces, e.g. "lnk -> /x" gives "lnk" and "/x".
 					name = text.Substring(0, text.IndexOf("->") - 1);
-					links2 = text.Substring(text.IndexOf("->") + 3);
+					linkTarget = text.Substring(text.IndexOf("->") + 3);
 				}
 				// A link's full name is the path of the link itself; its target is SymbolicLinkTo.
 				if (realAbsolutePath.EndsWith("/")) {
@@ -291,7 +291,7 @@ namespace PELRILOR.Web.Ftp {
 				lastWriteTime = new DateTime(year, lastWriteTime.Month, lastWriteTime.Day, hour, minute, 0);
 
 				// Return a UnixFileNode with all the changes and all the options
-				return (new UnixFileNode(name, realAbsolutePath, directory, symlinkstext, lastWriteTime, length, absolutePath, isLink, owner, group, links2, permissions, links));
+				return (new UnixFileNode(name, realAbsolutePath, directory, extension, lastWriteTime, length, absolutePath, isLink, owner, group, linkTarget, permissions, links));
 			} catch {
 				throw new FormatException("A UnixFileNode could not be created using the following text: " + orgText);
 			}

@@ -15,7 +15,7 @@ namespace PELRILOR.Web.Ftp {
 		private static readonly NumberFormatInfo numFormat;
 
 		/// <summary>
-		/// Constructs a WindowFileNode with the given parameters
+		/// Constructs a WindowsFileNode with the given parameters
 		/// </summary>
 		/// <param name="name">Name of the file or directory</param>
 		/// <param name="fullname">The full path and name associated with the file or directory</param>
@@ -78,11 +78,11 @@ namespace PELRILOR.Web.Ftp {
 				string year;
 				string hour;
 				string minutes;
-				string mmtt;
+				string amPm;
 				bool isDirectory;
 				long size = 0;
 
-				if (text.Split(Convert.ToChar(" ")).Length < 6) {
+				if (text.Split(' ').Length < 6) {
 					throw new ApplicationException();
 				}
 
@@ -99,7 +99,7 @@ namespace PELRILOR.Web.Ftp {
 				year = restText.Substring(6, 2);
 				hour = restText.Substring(10, 2);
 				minutes = restText.Substring(13, 2);
-				mmtt = restText.Substring(15, 2);
+				amPm = restText.Substring(15, 2);
 				restText = restText.Substring(17);
 
 				while (restText.StartsWith(" ")) {
@@ -113,8 +113,8 @@ namespace PELRILOR.Web.Ftp {
 					restText = restText.Substring(5);
 				} else { // File
 					isDirectory = false;
-					size = long.Parse(restText.Split(char.Parse(" "))[0]);
-					restText = restText.Substring(restText.Split(char.Parse(" "))[0].Length);
+					size = long.Parse(restText.Split(' ')[0]);
+					restText = restText.Substring(restText.Split(' ')[0].Length);
 				}
 
 				while (restText.StartsWith(" ")) {
@@ -140,7 +140,7 @@ namespace PELRILOR.Web.Ftp {
 				int hr = int.Parse(hour);
 				// Converts 12-hour time to 24-hour time: 12AM becomes 0 and 12PM stays 12, e.g.
 				// 02:51PM becomes 14:51.
-				if (mmtt.ToUpper() == "PM") {
+				if (amPm.ToUpper() == "PM") {
 					if (hr != 12) {
 						hr += 12;
 					}
@@ -170,7 +170,7 @@ namespace PELRILOR.Web.Ftp {
 		}
 
 		/// <summary>
-		/// Creates an array of WindowFileNodes given a text file containing a list
+		/// Creates an array of WindowsFileNodes given a text file containing a list
 		/// of files and directories reported by a Windows-based FTP server.
 		/// </summary>
 		/// <param name="list">A list of files from a Windows FTP server</param>
