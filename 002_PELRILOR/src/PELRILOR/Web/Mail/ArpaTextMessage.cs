@@ -49,11 +49,11 @@ namespace PELRILOR.Web.Mail
 			this.cc = (MailAddressCollection)arpaTextMessage.cc.Clone();
 			this.date = arpaTextMessage.date;
 			this.from = arpaTextMessage.from == null ? null : (IMailAddress)arpaTextMessage.from.Clone();
-			this.message = String.Copy(arpaTextMessage.message);
-			this.messageid = arpaTextMessage.messageid == null ? null : String.Copy(arpaTextMessage.messageid);
+			this.message = arpaTextMessage.message;
+			this.messageid = arpaTextMessage.messageid;
 			this.readReceipt = arpaTextMessage.readReceipt == null ? null : (IMailAddress)arpaTextMessage.readReceipt.Clone();
 			this.replyTo = arpaTextMessage.replyTo == null ? null : (IMailAddress)arpaTextMessage.replyTo.Clone();
-			this.subject = String.Copy(arpaTextMessage.subject);
+			this.subject = arpaTextMessage.subject;
 			this.to = (MailAddressCollection)arpaTextMessage.to.Clone();
 		}
 
@@ -298,7 +298,7 @@ namespace PELRILOR.Web.Mail
 
 			if(this.ReadReceipt != null)
 			{
-				stream.Write(MakeTransparent(SingleLine("Disposition-Notification-To: " + this.ReadReceipt?.ToString())));
+				stream.Write(MakeTransparent(SingleLine("Disposition-Notification-To: " + this.ReadReceipt.ToString())));
 			}
 		}
 

@@ -101,7 +101,7 @@ namespace PELRILOR.Web.Mail
 		}
 
 		/// <summary>
-		/// Whether or not an IMaillAddress object is inside the AddressCollection
+		/// Whether or not an IMailAddress object is inside the AddressCollection
 		/// </summary>
 		/// <param name="mailAddress">The mailAddress object to check for.</param>
 		/// <returns>true or false.</returns>

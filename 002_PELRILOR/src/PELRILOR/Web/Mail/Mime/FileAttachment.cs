@@ -13,11 +13,11 @@ namespace PELRILOR.Web.Mail.Mime
 	{
 		private ContentTransferEncoding encoding;
 		private ContentDisposition		disposition;
-		private string[]				filename;
 		/// <summary>
 		/// filename[0] is the path the bytes are read from; filename[1] is the name written into
 		/// the content-disposition header. Both start as the path given to the constructor.
 		/// </summary>
+		private string[]				filename;
 		private string					name;
 
 		/// <summary>Constructor that allows you to set the content-type of the attachment.</summary>
@@ -76,7 +76,7 @@ namespace PELRILOR.Web.Mail.Mime
 		}
 
 		/// <summary>Copy constructor.</summary>
-		public FileAttachment(FileAttachment fileAttachment) : base((MimePart)fileAttachment)
+		public FileAttachment(FileAttachment fileAttachment) : base(fileAttachment)
 		{
 			disposition					= fileAttachment.disposition;
 			encoding					= fileAttachment.encoding;
@@ -393,11 +393,11 @@ namespace PELRILOR.Web.Mail.Mime
 			try
 			{
 				// Disposed at the end of the block even when writing to the stream fails.
-				using FileStream ouputStream = new FileStream(this.Filename, FileMode.Open, FileAccess.Read, FileShare.Read);
+				using FileStream inputStream = new FileStream(this.Filename, FileMode.Open, FileAccess.Read, FileShare.Read);
 				
-				this.ToBase64(ouputStream,stream);
+				this.ToBase64(inputStream,stream);
 			
-				ouputStream.Close();
+				inputStream.Close();
 			}
 			catch( Exception ex )
 			{

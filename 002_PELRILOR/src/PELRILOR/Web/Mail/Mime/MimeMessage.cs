@@ -80,7 +80,7 @@ namespace PELRILOR.Web.Mail.Mime
 			this.Message		= "This is a MIME encoded message.";
 		}
 
-		public MimeMessage(MimeMessage mimeMessage) : base((ArpaTextMessage)mimeMessage)
+		public MimeMessage(MimeMessage mimeMessage) : base(mimeMessage)
 		{
 			this.ContentType	= mimeMessage.ContentType;
 			this.boundary		= mimeMessage.boundary;			

@@ -29,9 +29,6 @@ namespace PELRILOR.Web.Mail.Mime
 			// and the header stay in step.
 			SetContentType(contentType);
 
-			if( boundary == null )
-				throw new ArgumentNullException("boundary");
-
 			this.boundary					= ArpaTextMessage.ToAscii(boundary);
 
 			// Content Separator

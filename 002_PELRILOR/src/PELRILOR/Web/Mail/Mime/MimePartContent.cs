@@ -14,7 +14,7 @@ namespace PELRILOR.Web.Mail.Mime
 			this.content		= new StringBuilder(content);
 		}
 
-		public MimePartContent(MimePartContent mimePartContent) : base((MimePart) mimePartContent)
+		public MimePartContent(MimePartContent mimePartContent) : base(mimePartContent)
 		{
 			this.content		= new StringBuilder(mimePartContent.content.ToString());
 		}
@@ -106,11 +106,11 @@ namespace PELRILOR.Web.Mail.Mime
 			NameValueCollection headers;
 			int lineCount = GetHeaders(data,out headers);
 			
-			object contentType = headers["content-type"];
+			string contentType = headers["content-type"];
 			if( contentType == null )
 				throw new ApplicationException("The content type could not be located.");
 			
-			string boundary = ExtractBoundary(contentType.ToString());
+			string boundary = ExtractBoundary(contentType);
 			
 			StringReader reader = new StringReader(data);
 			// Skips the header lines that GetHeaders already consumed.
@@ -123,7 +123,7 @@ namespace PELRILOR.Web.Mail.Mime
 			
 			if( boundary == null )
 			{
-				mimePart			= new MimePartContent(contentType.ToString(),"","","");
+				mimePart			= new MimePartContent(contentType,"","","");
 				mimePart.Headers["content-type"] = headers["content-type"];
 				
 				if( headers["content-transfer-encoding"] != null )
@@ -137,7 +137,7 @@ namespace PELRILOR.Web.Mail.Mime
 			}
 			else
 			{
-				mimePart = new MimePartContent(contentType.ToString(),boundary,boundary,"");
+				mimePart = new MimePartContent(contentType,boundary,boundary,"");
 
 				if( reader.Peek() == -1 )
 					throw new ApplicationException("End of text reached prematurely.");

@@ -48,7 +48,7 @@ namespace PELRILOR.Web.Mail.Mime
 				content.Add(mimePartContent);
 		}
 		
-		public MultipartAlternative(MultipartAlternative multipartAlternative) : base((MimePart) multipartAlternative)
+		public MultipartAlternative(MultipartAlternative multipartAlternative) : base(multipartAlternative)
 		{
 			if( multipartAlternative == null )
 				throw new ArgumentNullException("multipartAlternative");
@@ -71,11 +71,11 @@ namespace PELRILOR.Web.Mail.Mime
 			if( contentType == null )
 				throw new ArgumentNullException("contentType");
 
-			MimePartContent part1 = new MimePartContent(contentType,Boundary,MessageBoundary,"");
+			MimePartContent wanted = new MimePartContent(contentType,Boundary,MessageBoundary,"");
 			// Throws ApplicationException if no part with that content type exists.
-			MimePartContent part2 = (MimePartContent) content.Get(part1);
+			MimePartContent found = (MimePartContent) content.Get(wanted);
 
-			return part2.Content;
+			return found.Content;
 		}
 
 		public override void ToData(ArpaClientStream stream)
