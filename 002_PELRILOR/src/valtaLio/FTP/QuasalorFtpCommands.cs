@@ -622,8 +622,8 @@ namespace valtaLio.FTP
                 response = (FtpWebResponse)reqFTP.GetResponse();
                 stream = response.GetResponseStream();
                 sr = new StreamReader(stream);
-                // The dir argument is passed to the parser as well, which presumably fills
-                // DirectoryName for each entry.
+                // The dir argument is passed to the parser as well, which fills DirectoryName
+                // for each entry.
                 UnixFileNode[] list = (UnixFileNode[])new UnixFileNode().FromFtpList(sr.ReadToEnd(), dir);
 
 
@@ -719,15 +719,13 @@ namespace valtaLio.FTP
             string ext = "";
             string filenamewithoutext = "";
 
-            statusCode = new System.Data.SqlTypes.SqlChars((System.Data.SqlTypes.SqlString)line.StatusCode);
-            fullLine = new System.Data.SqlTypes.SqlChars((System.Data.SqlTypes.SqlString)line.FullLine);
+            statusCode = new System.Data.SqlTypes.SqlChars(line.StatusCode);
+            fullLine = new System.Data.SqlTypes.SqlChars(line.FullLine);
             createDate = line.CreateDate;
             size = line.Size;
             isDirectory = line.IsDirectory;
 
-            fileName = new System.Data.SqlTypes.SqlChars((System.Data.SqlTypes.SqlString)line.FileName);
-
-            fileName = new System.Data.SqlTypes.SqlChars((System.Data.SqlTypes.SqlString)line.FileName);
+            fileName = new System.Data.SqlTypes.SqlChars(line.FileName);
 
             // Directories get an empty extension and an empty base name. For a file "data.tar.gz",
             // the extension becomes "gz" without its dot and the base name becomes "data.tar".
@@ -741,12 +739,12 @@ namespace valtaLio.FTP
             fileNameWithoutExt = new SqlChars((SqlString)filenamewithoutext);
 
             fileExtention = new System.Data.SqlTypes.SqlChars((System.Data.SqlTypes.SqlString)ext);
-            directoryName = new System.Data.SqlTypes.SqlChars((System.Data.SqlTypes.SqlString)line.DirectoryName);
-            group = new System.Data.SqlTypes.SqlChars((System.Data.SqlTypes.SqlString)line.Group);
-            permissions = new System.Data.SqlTypes.SqlChars((System.Data.SqlTypes.SqlString)line.Permissions);
+            directoryName = new System.Data.SqlTypes.SqlChars(line.DirectoryName);
+            group = new System.Data.SqlTypes.SqlChars(line.Group);
+            permissions = new System.Data.SqlTypes.SqlChars(line.Permissions);
 
             isSymbolicLink = line.IsSymbolicLink;
-            owner = new System.Data.SqlTypes.SqlChars((System.Data.SqlTypes.SqlString)line.Owner);
+            owner = new System.Data.SqlTypes.SqlChars(line.Owner);
         }
 
 
