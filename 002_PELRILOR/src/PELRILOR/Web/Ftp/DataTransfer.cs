@@ -220,11 +220,11 @@ namespace PELRILOR.Web.Ftp
 			//prepare the port parameter
 			int port = ((IPEndPoint)socket.LocalEndPoint).Port; //this will be the port the underlying code set us up on...
 			// PORT carries the port as a high byte and a low byte. For example 1025 gives 4 and 1.
-			int char5 = port/256;
-			int char6 = port - (char5 * 256);
+			int portHigh = port/256;
+			int portLow = port - (portHigh * 256);
 
 			// Produces h1,h2,h3,h4,p1,p2, for example "192,168,1,20,4,1".
-			return ip[0] + "," + ip[1] + "," + ip[2] + "," + ip[3] + "," + char5.ToString() + "," + char6.ToString();
+			return ip[0] + "," + ip[1] + "," + ip[2] + "," + ip[3] + "," + portHigh.ToString() + "," + portLow.ToString();
 			}
 
 		/// <summary>
